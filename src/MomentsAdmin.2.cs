@@ -152,7 +152,7 @@ public static partial class MomentsAdmin
         var albums = (await store.AlbumsAsync(ct)).ToDictionary(a => a.Id);
         // Resolves an album id to its title. A null id, or an album that no longer exists, falls
         // back to the all-gallery label.
-        string Where(long? id) => id is { } v && albums.TryGetValue(v, out var a) ? a.Title : ctx.T("moments.gallery.all");
+        string Where(long? id) => id is { } v && albums.TryGetValue(v, out var a) ? a.Name : ctx.T("moments.allPhotos");
         // Each tab is a query key, a label and a filter. The keys are used as they stand in the
         // status query. The highlights tab also requires Approved, so a featured photo that is not
         // yet approved is not counted there.
@@ -192,12 +192,12 @@ public static partial class MomentsAdmin
                 var reactions = (hearts.TryGetValue(p.Id, out var hs) ? hs.Count : 0) + (comments.TryGetValue(p.Id, out var c) ? c : 0);
                 // The first argument is the text the table search runs against: title, file name,
                 // origin, author and album, so a search for any of them finds the row.
-                return Ui.RowFor(p.Title + " " + p.File + " " + p.Origin + " "
+                return Ui.RowFor(p.Caption + " " + p.File + " " + p.FileName + " "
                     + MomentsPublic.AuthorName(ctx, p.GuestId, guests) + " " + Where(p.AlbumId),
                     Ui.Img(B + "/bild/" + p.Id + "/h", ""), MomentsPublic.AuthorName(ctx, p.GuestId, guests), Where(p.AlbumId),
-                    M.Stamp(p.Taken ?? p.Created), reactions == 0 ? "—" : reactions.ToString(),
-                    Ui.RawCell(null, MomentsPublic.Pills(ctx, p)),
-                    Ui.Link(ctx.T("moments.photo.open"), "/admin/p/moments/photos/" + p.Id));
+                    p.Taken.Length > 0 ? M.Taken(ctx, p.Taken) : M.Stamp(p.Created), reactions == 0 ? "—" : reactions.ToString(),
+                    StatusBadge(ctx, p),
+                    Ui.Link(ctx.T("moments.edit"), "/admin/p/moments/photos/" + p.Id));
             }), ctx.T("moments.photos.search"), 50, ctx.T("moments.photos.empty"))), ctx.T("moments.photos"));
     }
 

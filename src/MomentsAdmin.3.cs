@@ -16,7 +16,7 @@ namespace NorreRo.Plugin.Moments;
 /// <summary>One album's admin page: rename it, adopt photos without an album, delete it.</summary>
 public static partial class MomentsAdmin
 {
-    public static async Task<PluginResult> HandleAsync(IPluginContext ctx, CancellationToken ct)
+    public static async Task<PluginResult> AlbumAsync(IPluginContext ctx, CancellationToken ct)
     {
         var albums = new MomentsStore(ctx.Data);
         var album = await albums.AlbumAsync(Id(ctx), ct);
@@ -46,7 +46,7 @@ public static partial class MomentsAdmin
                     // AlbumId 0 marks a photo with no album. "gaeste" keeps photos with GuestId >
                     // 0, "gastgeber" keeps GuestId 0, and any other value, including the empty
                     // string from the adopt-all button, keeps them all.
-                    var adopted = (await albums.PhotosAsync(cancellationToken: ct)).Where(p => p.AlbumId == 0)
+                    var adopted = (await albums.PhotosAsync(null, ct)).Where(p => p.AlbumId == 0)
                         .Where(p => who == "gaeste" ? p.GuestId > 0 : who == "gastgeber" ? p.GuestId == 0 : true).ToList();
                     // Each photo is updated on its own. If cancellation stops the loop partway,
                     // the photos already updated stay moved.
@@ -58,7 +58,7 @@ public static partial class MomentsAdmin
             }
 
         // One fetch serves both this album's list and the list of photos without an album.
-        var all = await albums.PhotosAsync(cancellationToken: ct);
+        var all = await albums.PhotosAsync(null, ct);
         // Taken is compared as a string with ordinal order, not as a parsed date.
         var photos = all.Where(p => p.AlbumId == album.Id).OrderBy(p => p.Taken, StringComparer.Ordinal).ToList();
         var loose = all.Where(p => p.AlbumId == 0).ToList();

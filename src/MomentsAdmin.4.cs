@@ -13,7 +13,7 @@ namespace NorreRo.Plugin.Moments;
 public static partial class MomentsAdmin
 {
     /// <summary>Route /admin/p/moments/albums.</summary>
-    public static async Task<PluginResult> HandleAsync(IPluginContext ctx, CancellationToken ct)
+    public static async Task<PluginResult> AlbumsAsync(IPluginContext ctx, CancellationToken ct)
     {
         var store = new MomentsStore(ctx.Data);
 
@@ -71,15 +71,15 @@ public static partial class MomentsAdmin
         {
             Ui.PageHead(ctx.T("moments.albums.intro"), ctx.T("moments.albums"), new[] { Ui.Button(ctx.T("moments.uploadPhotos"), "/moments/hochladen", UiButtonKind.Primary, "ti-camera-plus") with { NewTab = true } }),
             Ui.Table(new[] { Ui.Column(ctx.T("moments.album")), Ui.Column(ctx.T("moments.photos"), numeric: true), Ui.Column(ctx.T("moments.albums.guestPhotos")), Ui.Column("", false, true) },
-                albums.Select((a, i) => new UiTableRow(a.Name,
-                    new UiCell(count.TryGetValue(a.Id, out var c) ? c.ToString() : "0", Numeric: true),
-                    new UiCell(a.Guests ? Ui.Muted(ctx, "moments.albums.isGuest") : ""),
-                    new UiCell(Ui.Inline(
-                        i > 0 ? Act(Ui.Icon(ctx, "moments.albums.up", "ti-arrow-up"), new() { ["action"] = "up", ["id"] = a.Id.ToString() }, UiButtonKind.Secondary) : null,
-                        i < albums.Count - 1 ? Act(Ui.Icon(ctx, "moments.albums.down", "ti-arrow-down"), new() { ["action"] = "down", ["id"] = a.Id.ToString() }, UiButtonKind.Secondary) : null,
-                        (a.Guests && albums.Count > 1) ? Ui.Link(ctx, "moments.albums.changeGuest", $"/admin/p/moments/albums#adopt-{a.Slug}", UiButtonKind.Secondary, "ti-camera-share") : null,
-                        !a.Guests ? Act(ctx, "moments.albums.makeGuest", new() { ["action"] = "guests", ["id"] = a.Id.ToString() }, UiButtonKind.Secondary) : null,
-                        (albums.Count == 1 && a.Guests) ? $"<span class=\"mc-muted\">{Ui.E(ctx.T("moments.albums.onlyGuest"))}</span>" : null)))),
+                albums.Select((a, i) => Ui.RowFor(a.Name, Ui.Link(a.Name, "/admin/p/moments/albums/" + a.Id),
+                    count.TryGetValue(a.Id, out var c) ? c.ToString() : "0",
+                    a.Guests ? Ui.Muted(ctx.T("moments.albums.landHere")) : "",
+                    Ui.Inline(
+                        i > 0 ? Act(ctx.T("moments.albums.up"), new() { ["action"] = "up", ["id"] = a.Id.ToString() }, UiButtonKind.Secondary, null, "ti-arrow-up") : null,
+                        i < albums.Count - 1 ? Act(ctx.T("moments.albums.down"), new() { ["action"] = "down", ["id"] = a.Id.ToString() }, UiButtonKind.Secondary, null, "ti-arrow-down") : null,
+                        (a.Guests && albums.Count > 1) ? Ui.Button(ctx.T("moments.albums.changeGuest"), $"/admin/p/moments/albums#adopt-{a.Id}", UiButtonKind.Secondary, "ti-camera-share") : null,
+                        !a.Guests ? Act(ctx.T("moments.albums.guestAlbum"), new() { ["action"] = "guests", ["id"] = a.Id.ToString() }, UiButtonKind.Secondary) : null,
+                        (albums.Count == 1 && a.Guests) ? Ui.Muted(ctx.T("moments.albums.onlyGuest")) : null))),
                 empty: ctx.T("moments.albums.empty")),
             loose > 0 && albums.Count > 0 ? Ui.Muted(M.Count(ctx, loose, "moments.albums.loose.")) : null,
             // If no album was marked as the guest album (not typical, but possible), that is now an explicit action.

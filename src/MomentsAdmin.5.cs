@@ -6,8 +6,6 @@
  * guest. Every successful action redirects with a message. GET requests, and POSTs that match no
  * branch, fall through to build the form, an access card, a photo preview and removal buttons.
  */
-using NorreRo.Plugin.Moments.Ui;
-
 namespace NorreRo.Plugin.Moments;
 
 /// <summary>Verwaltung: Gäste anlegen, Code ändern, löschen.</summary>

@@ -15,7 +15,7 @@ namespace NorreRo.Plugin.Moments;
 
 public static partial class MomentsAdmin
 {
-   public static async Task<PluginResult> Dashboard(IPluginContext ctx, CancellationToken ct)
+   public static async Task<PluginResult> OverviewAsync(IPluginContext ctx, CancellationToken ct)
    {
       var store = new MomentsStore(ctx.Data);
       var photos = await store.PhotosAsync(null, ct);
@@ -33,7 +33,7 @@ public static partial class MomentsAdmin
       var signedIn = guests.Count(g => g.Visits > 0);
 
       var head = Ui.PageHead(MomentsSettings.Event(ctx), "Moments",
-         Ui.Button(ctx.T("moments.admin.openArea"), AreaRoute, UiButtonKind.Secondary, "ti-external-link") with { NewTab = true },
+         Ui.Button(ctx.T("moments.admin.openArea"), B, UiButtonKind.Secondary, "ti-external-link") with { NewTab = true },
          Ui.Button(ctx.T("moments.uploadPhotos"), "/moments/hochladen", icon: "ti-camera-plus") with { NewTab = true });
 
       var albums = await store.AlbumsAsync(ct);
@@ -64,7 +64,7 @@ public static partial class MomentsAdmin
    /// <summary>
    /// Who has been invited, and adding more — one at a time, or a whole dinner list pasted in one go.
    /// </summary>
-   public static async Task<PluginResult> Guests(IPluginContext ctx, CancellationToken ct)
+   public static async Task<PluginResult> GuestsAsync(IPluginContext ctx, CancellationToken ct)
    {
       var store = new MomentsStore(ctx.Data);
       var mode = MomentsSettings.Mode(ctx);
@@ -186,5 +186,30 @@ public static partial class MomentsAdmin
             Ui.Form(Ui.Hidden("action", "bulk"), Ui.TextArea("lines", ctx.T("moments.bulk.lines"), "", 8) with { Help = ctx.T("moments.bulk.help") },
                Ui.FormActions(Ui.Submit(ctx.T("moments.create")))))),
          ctx.T("moments.guests"));
+   }
+
+   /// <summary>One of the longest-waiting photos on the overview, linked to its admin page.</summary>
+   static UiNode PendingTile(IPluginContext ctx, Photo p)
+      => Ui.Html("<a href=\"" + Root + "photos/" + M.N(p.Id) + "\" title=\"" + M.H(ctx.T("moments.review.uploaded", M.Stamp(p.Created))) + "\"><img src=\"" + Thumb(p.Id) + "\" alt=\"" + M.H(p.FileName) + "\" width=\"110\" height=\"110\" loading=\"lazy\" style=\"object-fit:cover\"></a>");
+
+   /// <summary>One of the latest comments on the overview: from, the comment linked to its photo, when.</summary>
+   static UiTableRow CommentRow(IPluginContext ctx, Comment c, IReadOnlyDictionary<long, Guest> guests)
+      => Ui.RowFor(c.Text, MomentsPublic.AuthorName(ctx, c.GuestId, guests), Ui.Link(Short(c.Text, 90), Root + "photos/" + M.N(c.PhotoId)), M.Stamp(c.Created));
+
+   /// <summary>
+   /// One household in the guest list, with a cell for each column the list built: household,
+   /// people, table, [code], [login], last seen, photos, status.
+   /// </summary>
+   static UiTableRow GuestRow(IPluginContext ctx, Guest g, IReadOnlyDictionary<long, int> photos, bool codes, bool showLogins)
+   {
+      var cells = new List<object?> { Ui.Link(g.Name, Root + "guests/" + M.N(g.Id)), g.People, g.Table };
+      if (codes) cells.Add(g.CodeShown);
+      if (showLogins) cells.Add(g.Login.Length == 0 ? "–" : g.HasPassword ? g.Login : g.Login + " (" + ctx.T("moments.guests.noPassword") + ")");
+      cells.Add(g.LastSeen is null ? ctx.T("moments.guests.never") : M.Stamp(g.LastSeen));
+      cells.Add(M.N(photos.TryGetValue(g.Id, out var n) ? n : 0));
+      cells.Add(!g.Active ? Ui.Badge(ctx.T("moments.guests.locked"), UiTone.Error)
+         : g.MemberId > 0 ? Ui.Badge(ctx.T("moments.guests.signedIn"), UiTone.Success)
+         : g.Visits == 0 ? Ui.Badge(ctx.T("moments.guests.notYet"), UiTone.Neutral) : null);
+      return Ui.RowFor(g.Name + " " + g.People + " " + g.Table + " " + g.Login, [.. cells]);
    }
 }

@@ -196,7 +196,7 @@ public static partial class MomentsAdmin
                             (ctx.T("moments.photo.dimensions"), photo.Width > 0 ? ctx.T("moments.photo.dimensionsValue", M.N(photo.Width), M.N(photo.Height)) : "–"),
                             (ctx.T("moments.photo.uploadedAt"), M.Stamp(photo.Created)),
                             (ctx.T("moments.photo.approvedAt"), photo.ApprovedAt is null ? "–" : M.Stamp(photo.ApprovedAt)),
-                            (ctx.T("moments.photo.hearts"), hearts.Count == 0 ? "–" : string.Join(", ", hearts.Select(id => guestById.TryGetValue(id, out var gst) ? MomentsPublic.AuthorName(ctx, id, guestById) : ctx.T("moments.guest", M.N(id))))))),
+                            (ctx.T("moments.photo.hearts"), hearts.Count == 0 ? "–" : string.Join(", ", hearts.Select(id => guestById.TryGetValue(id, out var gst) ? MomentsPublic.AuthorName(ctx, id, guestById) : ctx.T("moments.aGuest")))))),
                     Ui.Card($"{ctx.T("moments.comments")} ({comments.Count})",
                         comments.Count == 0 ? Ui.Muted(ctx.T("moments.noneYet"))
                             : Ui.Table(
@@ -206,10 +206,12 @@ public static partial class MomentsAdmin
                                     Ui.Column(ctx.T("moments.comment")),
                                     Ui.Column("", false, true),
                                 },
-                                comments.Select(c => Ui.Row(
-                                    guestById.TryGetValue(c.GuestId, out var g) ? MomentsPublic.AuthorName(ctx, g.Id, guestById) : (c.Name.Length > 0 ? c.Name : "–"),
-                                    $"{(c.Status == "hidden" ? "🔒 " : "")}{c.Body}",
-                                    new Dictionary<string, string> { ["comment"] = M.N(c.Id) })))),
+                                comments.Select(c => Ui.RowFor(c.Text,
+                                    guestById.TryGetValue(c.GuestId, out var g) ? MomentsPublic.AuthorName(ctx, g.Id, guestById) : MomentsPublic.AuthorName(ctx, c.GuestId, guestById),
+                                    $"{(c.Status == "hidden" ? "🔒 " : "")}{c.Text}",
+                                    Ui.Inline(c.Visible ? Act(ctx.T("moments.hide"), new() { ["action"] = "hidecomment", ["comment"] = M.N(c.Id) }, UiButtonKind.Subtle, icon: "ti-eye-off")
+                                        : Act(ctx.T(c.Status == "pending" ? "moments.approve" : "moments.show"), new() { ["action"] = "showcomment", ["comment"] = M.N(c.Id) }, icon: "ti-check"),
+                                        Act(ctx.T("moments.delete"), new() { ["action"] = "deletecomment", ["comment"] = M.N(c.Id) }, UiButtonKind.Danger, ctx.T("moments.comments.deleteConfirm"), "ti-trash")))))),
                     Ui.Card(ctx.T("moments.delete"),
                         Ui.Muted(ctx.T("moments.photo.deleteNote")),
                         Act(ctx.T("moments.photo.deleteButton"),

@@ -6,7 +6,6 @@
  */
 using System;
 using System.Collections.Concurrent;
-using NorreRo.Plugin.Moments.Media;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
@@ -33,7 +32,7 @@ public static partial class MomentsAdmin
         var c = new UiNode[] {
             Ui.PageHead(ctx.T("moments.review.intro"), ctx.T("moments.nav.review"),
                 photos.Count > 1 ? Act(ctx.T("moments.review.approveAll", M.N(photos.Count)), new() { ["action"] = "approveall" }, UiButtonKind.Primary, ctx.T("moments.review.approveAllConfirm"), "ti-checks") : null),
-            photos.Count == 0 ? Ui.Empty(ctx.T("moments.review.nothing")) : Ui.Stack(ByGuest(photos, guests, ctx).Select(group => ReviewGroup(group, ctx))
+            photos.Count == 0 ? Ui.Empty(ctx.T("moments.review.nothing")) : Ui.Stack(ByGuest(photos, guests, ctx).Select(group => ReviewGroup(ctx, group.Name, group.GuestId, group.Photos))
                 .Append(Ui.Html(ReviewLightbox(ctx))).ToArray()),
         };
         return PluginResult.Page(Ui.Stack(c), ctx.T("moments.nav.review"));
@@ -58,7 +57,7 @@ public static partial class MomentsAdmin
                     if (name.Length < 2) return PluginResult.Redirect("/admin/p/moments/tags/" + tag.Id, ctx.T("moments.err.name"), true);
                     // If another tag already has the new name, saving merges this tag into it and
                     // redirects to that tag; the posted kind is then ignored.
-                    var into = tags.FirstOrDefault(x => x.Id != tag.Id && S.Eq(x.Name, name));
+                    var into = tags.FirstOrDefault(x => x.Id != tag.Id && string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase));
                     if (into != null) { await store.MergeTagAsync(tag.Id, into.Id, ct); return PluginResult.Redirect("/admin/p/moments/tags/" + into.Id, ctx.T("moments.tags.mergedInto", tag.Name, into.Name)); }
                     // Any kind other than "person" is stored as "topic".
                     await store.Tags.UpdateAsync(tag.Id, new() { ["name"] = name, ["kind"] = ctx.Request.F("kind") == "person" ? "person" : "topic" }, ct);

@@ -12,7 +12,7 @@ public static partial class MomentsAdmin
 {
     /// <summary>Add keyword or person tags by typing one, or several separated by commas or line breaks, with
     /// no round trip through the tag page. Names that already exist are skipped.</summary>
-    public static async Task<PluginResult> Tags(IPluginContext ctx, CancellationToken ct)
+    public static async Task<PluginResult> TagsAsync(IPluginContext ctx, CancellationToken ct)
     {
         MomentsStore store = new(ctx.Data);
 
@@ -51,13 +51,10 @@ public static partial class MomentsAdmin
         return PluginResult.Page(Ui.Stack(
             Ui.PageHead(ctx.T("moments.tags.intro"), ctx.T("moments.nav.tags")),
             Ui.Table([Ui.Column(ctx.T("moments.name")), Ui.Column(ctx.T("moments.tags.kind")), Ui.Column(ctx.T("moments.photos"), numeric: true)],
-                tags.OrderBy(t => t.Kind == "person" ? 1 : 0).ThenBy(t => t.Name, StringComparer.OrdinalIgnoreCase).Select(tag => new UiTableRow(
-                [
-                    Ui.Raw(Ui.E(tag.Name)),
+                tags.OrderBy(t => t.Kind == "person" ? 1 : 0).ThenBy(t => t.Name, StringComparer.OrdinalIgnoreCase).Select(tag => Ui.RowFor(tag.Name,
+                    Ui.Link(tag.Name, "/admin/p/moments/tags/" + tag.Id),
                     Ui.Badge(tag.Kind == "person" ? ctx.T("moments.tags.person") : ctx.T("moments.tags.keyword"), tag.Kind == "person" ? UiTone.Brand : UiTone.Neutral),
-                    Ui.Raw((used.TryGetValue(tag.Id, out int count) ? count.ToString(ctx.Locale.Numbers) : "0"))
-                ],
-                editHref: "/admin/p/moments/tags/" + tag.Id)),
+                    (used.TryGetValue(tag.Id, out int count) ? M.N(count) : "0"))),
                 search: ctx.T("moments.search"), empty: ctx.T("moments.tags.empty")),
             Ui.Card(ctx.T("moments.tags.preset"),
                 Ui.Form(

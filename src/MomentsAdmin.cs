@@ -217,7 +217,7 @@ public static partial class MomentsAdmin
     #endregion
 
     // An action button that shows its label next to its icon.
-    static UiAction Act(string label, IReadOnlyDictionary<string, string> hidden, UiButtonKind kind = UiButtonKind.Primary, string? confirm = null, string? icon = null)
+    static UiAction Act(string label, Dictionary<string, string> hidden, UiButtonKind kind = UiButtonKind.Primary, string? confirm = null, string? icon = null)
         => Ui.Action(label, hidden, kind, confirm, icon) with { WithLabel = true };
 
     /// <summary>

@@ -956,9 +956,9 @@ public static class MomentsOps
             return Answer("skipped", $"„{g.Name}“ war schon im Gästebereich – entfernen nur im Admin.");
         }
 
-        // EraseGuestAsync runs with erasePhotos false, and only then is the household row itself
+        // EraseGuestAsync runs with photosToo false, and only then is the household row itself
         // deleted.
-        await store.EraseGuestAsync(ctx.Files, g.Id, erasePhotos: false, ct: ct);
+        await store.EraseGuestAsync(ctx.Files, g.Id, photosToo: false, ct: ct);
         await store.Guests.DeleteAsync(g.Id, ct);
         return Answer("applied", $"Haushalt „{g.Name}“ entfernt.");
     }

@@ -274,7 +274,7 @@ namespace NorreRo.Plugin.Moments
 
         /// <summary>Legt einen Gast an (mit frischem Code) oder ändert einen.</summary>
         public async Task<long> SaveGuestAsync(long id, string name, string people, string table, string note, bool active,
-            (int Length, string Alphabet) format, CancellationToken ct = default)
+            (int Length, string Alphabet) codeFormat, CancellationToken ct = default)
         {
             // Fields shared by creating and updating a guest.
             var v = new Dictionary<string, object?>
@@ -284,7 +284,7 @@ namespace NorreRo.Plugin.Moments
             if (id > 0) { await Guests.UpdateAsync(id, v, ct); return id; }
             // A new guest gets a fresh code and a UTC creation time; if NewCodeAsync throws,
             // nothing is inserted.
-            v["code"] = await NewCodeAsync(format, ct); v["created"] = DateTime.UtcNow;
+            v["code"] = await NewCodeAsync(codeFormat, ct); v["created"] = DateTime.UtcNow;
             // Der Kontozugang des Gastes beginnt leer.
             v["login"] = ""; v["password"] = "";
             // Returns the id of the inserted row.
@@ -616,9 +616,9 @@ namespace NorreRo.Plugin.Moments
             /// Every write method passes its result through Wrote, so each call counts once
             /// regardless of how many rows it touched.
             /// </summary>
-            public async Task<long> InsertAsync(IReadOnlyDictionary<string, object?> values, CancellationToken ct = default) => Wrote(await t.InsertAsync(values, ct));
-            public async Task<int> UpdateAsync(long id, IReadOnlyDictionary<string, object?> values, CancellationToken ct = default) => Wrote(await t.UpdateAsync(id, values, ct));
-            public async Task<int> UpdateWhereAsync(DataQuery where, IReadOnlyDictionary<string, object?> values, CancellationToken ct = default) => Wrote(await t.UpdateWhereAsync(where, values, ct));
+            public async Task<long> InsertAsync(Dictionary<string, object?> values, CancellationToken ct = default) => Wrote(await t.InsertAsync(values, ct));
+            public async Task<int> UpdateAsync(long id, Dictionary<string, object?> values, CancellationToken ct = default) => Wrote(await t.UpdateAsync(id, values, ct));
+            public async Task<int> UpdateWhereAsync(DataQuery where, Dictionary<string, object?> values, CancellationToken ct = default) => Wrote(await t.UpdateWhereAsync(where, values, ct));
             public async Task<long?> IncrementAsync(long id, string column, long delta, long? atLeast = null, CancellationToken ct = default) => Wrote(await t.IncrementAsync(id, column, delta, atLeast, ct));
             public async Task<int> DeleteAsync(long id, CancellationToken ct = default) => Wrote(await t.DeleteAsync(id, ct));
             public async Task<int> DeleteWhereAsync(DataQuery where, CancellationToken ct = default) => Wrote(await t.DeleteWhereAsync(where, ct));

@@ -476,6 +476,8 @@ internal static class MomentsStrings
         ("moments.albums.empty", "Noch keine Alben – ohne Alben zeigt die Galerie alle Fotos in einem Strom.", "No albums yet – without albums the gallery shows all photos in one stream."),
         ("moments.albums.loose.1", "{0} Foto ist in keinem Album – es steht nur unter „Alle Fotos“. Zuordnen: beim Foto (Fotos → Foto) oder in einem Album im Kasten „Fotos ohne Album“.", "{0} photo is not in any album – it only appears under “All photos”. To assign it: on the photo (Photos → photo) or in an album, in the box “Photos without album”."),
         ("moments.albums.loose.n", "{0} Fotos sind in keinem Album – sie stehen nur unter „Alle Fotos“. Zuordnen: beim Foto (Fotos → Foto) oder in einem Album im Kasten „Fotos ohne Album“.", "{0} photos are not in any album – they only appear under “All photos”. To assign them: on the photo (Photos → photo) or in an album, in the box “Photos without album”."),
+        ("moments.albums.changeGuest", "Anderes Gäste-Album", "Other guest album"),
+        ("moments.albums.onlyGuest", "das einzige Album", "the only album"),
         ("moments.albums.noGuestAlbum", "Kein Gäste-Album mehr", "No guest album"),
         ("moments.albums.new", "Neues Album", "New album"),
         ("moments.albums.namePlaceholder", "z. B. Fotograf, Gästebilder, Fotobox", "e.g. Photographer, Guests’ pictures, Photo booth"),

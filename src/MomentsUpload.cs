@@ -211,7 +211,7 @@ public static class MomentsUpload
     /// Error is null on success. Pending repeats whether approval applied to this viewer. Saved
     /// counts the photos stored before any error, and those photos stay stored.
     /// </summary>
-    public sealed record Result(string Error, bool Pending, int Saved);
+    public sealed record Result(string? Error, bool Pending, int Saved);
 
     /// <summary>
     /// A view larger than MaxView rejects the whole photo, while a thumbnail larger than MaxThumb

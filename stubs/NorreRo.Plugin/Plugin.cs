@@ -62,7 +62,7 @@ public interface IPluginContext
 }
 
 public sealed record PluginUser(bool IsAdmin);
-public sealed record SiteInfo(string Origin);
+public sealed record SiteInfo(string Origin, string Name);
 public interface IPluginSettings { string? Get(string key); bool GetBool(string key); }
 public interface IBlockInstance { string? Get(string fieldName); }
 
