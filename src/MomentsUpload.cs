@@ -246,21 +246,7 @@ public static class MomentsUpload
         // A request with a thumbnail but neither an original nor a view also ends here.
         if (photos.Count == 0 && view is null)
             return new Result(ctx.T("moments.upload.pickOne"), approval, 0);
-        // The album the photos land in: guests go into their own album, an admin picks one themselves.
-        var albums = await store.AlbumsAsync(ct);
-        var guests = albums.FirstOrDefault(a => a.Guests);
-        // Non-admins always get the first guest album, or 0 when none exists. An admin's album
-        // field is parsed with NumberStyles.None, so signs, spaces and separators fail, and an Id
-        // not among the albums also becomes 0. Example: album=12 with no album 12 stores the photo
-        // without an album.
-        var chosenAlbum = !v.Admin ? (guests?.Id ?? 0)
-            : long.TryParse(r.F("album"), NumberStyles.None, CultureInfo.InvariantCulture, out var chosen) && albums.Any(a => a.Id == chosen) ? chosen : 0;
-        // The topic mark the guest ticks under the upload — an unknown tag does not exist (never a select option).
-        var tagName = MomentsSettings.UploadTagList(ctx)
-            .FirstOrDefault(t => string.Equals(t, (r.F("tag") ?? "").Trim(), StringComparison.OrdinalIgnoreCase));
-        // Only a configured name reaches EnsureTagAsync as a topic tag. Anything else leaves tagId
-        // at 0, which SaveOneAsync takes as no tag.
-        var tagId = tagName is null ? 0 : (await store.EnsureTagAsync(tagName, "topic", ct)).Id;
+        var (chosenAlbum, tagId) = await PlaceAsync(ctx, store, v, r.F("album"), r.F("tag"), ct);
         // A view and a thumbnail belong to exactly one original; beside them a second file in the same request could not be paired.
         var first = photos.FirstOrDefault();
         // This is the scripted path: one request holds at most one original plus its view and
@@ -285,6 +271,27 @@ public static class MomentsUpload
             saved++;
         }
         return new Result(null, approval, saved);
+    }
+
+    /// <summary>The album and the topic tag an upload lands in, from its album and tag fields; a video's are kept from its start.</summary>
+    internal static async Task<(long Album, long Tag)> PlaceAsync(IPluginContext ctx, MomentsStore store, Viewer v, string album, string tag, CancellationToken ct)
+    {
+        // The album the photos land in: guests go into their own album, an admin picks one themselves.
+        var albums = await store.AlbumsAsync(ct);
+        var guests = albums.FirstOrDefault(a => a.Guests);
+        // Non-admins always get the first guest album, or 0 when none exists. An admin's album
+        // field is parsed with NumberStyles.None, so signs, spaces and separators fail, and an Id
+        // not among the albums also becomes 0. Example: album=12 with no album 12 stores the photo
+        // without an album.
+        var chosenAlbum = !v.Admin ? (guests?.Id ?? 0)
+            : long.TryParse(album, NumberStyles.None, CultureInfo.InvariantCulture, out var chosen) && albums.Any(a => a.Id == chosen) ? chosen : 0;
+        // The topic mark the guest ticks under the upload — an unknown tag does not exist (never a select option).
+        var tagName = MomentsSettings.UploadTagList(ctx)
+            .FirstOrDefault(t => string.Equals(t, (tag ?? "").Trim(), StringComparison.OrdinalIgnoreCase));
+        // Only a configured name reaches EnsureTagAsync as a topic tag. Anything else leaves tagId
+        // at 0, which SaveOneAsync takes as no tag.
+        var tagId = tagName is null ? 0 : (await store.EnsureTagAsync(tagName, "topic", ct)).Id;
+        return (chosenAlbum, tagId);
     }
 
     // One photo: the original (optional), the view, the thumbnail. Every file is checked by its own magic bytes — and the content type
@@ -324,21 +331,7 @@ public static class MomentsUpload
         if (origBytes is null && viewBytes is null) return ctx.T("moments.upload.unreadable", label);
 
         // Metadata of a JPEG: the shooting moment is read out, and anything that is anyone else's business is taken off before anything is kept.
-        var taken = origBytes is not null && origExt == ".jpg" ? MomentsImage.TakenAt(origBytes) : "";
-        // The modified field, in milliseconds since the Unix epoch, must parse without sign or
-        // spaces and lie strictly between the two bounds; anything else is ignored.
-        if (taken.Length == 0
-            && long.TryParse(ctx.Request.F("modified"), NumberStyles.None, CultureInfo.InvariantCulture, out var modified)
-            && modified > 946_684_800_000 && modified < 4_102_444_800_000)
-        {
-            // The file's modification time from the browser: taken only if it is not later than tomorrow, then as local time.
-            var utc = DateTimeOffset.FromUnixTimeMilliseconds(modified).UtcDateTime;
-            // Example: a modification time two days ahead of the server clock fails this check,
-            // and the upload moment is used instead.
-            if (utc < DateTime.UtcNow.AddDays(1)) taken = M.Local(utc).ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture);
-        }
-        // Without any date the upload moment stands in.
-        if (taken.Length == 0) taken = M.NowLocal;
+        var taken = Taken(origBytes is not null && origExt == ".jpg" ? MomentsImage.TakenAt(origBytes) : "", ctx.Request.F("modified"));
         // The stripping works in place on origBytes, so the array saved below is the cleaned one.
         if (origBytes is not null && origExt == ".jpg") MomentsImage.StripLocation(origBytes);  // Only location; the rest is the guest's picture.
         else if (origBytes is not null)
@@ -374,20 +367,45 @@ public static class MomentsUpload
         // at 0.
         var (width, height) = MomentsImage.Dimensions(viewBytes ?? origBytes!);
         if (width <= 0 || height <= 0) { int.TryParse(ctx.Request.F("w"), out width); int.TryParse(ctx.Request.F("h"), out height); }
+        await AddRowAsync(store, v, new Dictionary<string, object?>
+        {
+            ["file"] = fileName, ["view"] = viewName, ["thumb"] = thumbName,
+            ["file_name"] = label, ["size"] = (long)(origBytes ?? viewBytes)!.Length,
+            ["width"] = Math.Clamp(width, 0, 20_000), ["height"] = Math.Clamp(height, 0, 20_000), ["taken"] = taken,
+        }, pending, albumId, tagId, ct);
+        return null;
+    }
+
+    /// <summary>The taken time of an upload: the file's own, else the browser's modification time, else now.</summary>
+    internal static string Taken(string taken, string modifiedField)
+    {
+        // The modified field, in milliseconds since the Unix epoch, must parse without sign or
+        // spaces and lie strictly between the two bounds; anything else is ignored.
+        if (taken.Length == 0
+            && long.TryParse(modifiedField, NumberStyles.None, CultureInfo.InvariantCulture, out var modified)
+            && modified > 946_684_800_000 && modified < 4_102_444_800_000)
+        {
+            // The file's modification time from the browser: taken only if it is not later than tomorrow, then as local time.
+            var utc = DateTimeOffset.FromUnixTimeMilliseconds(modified).UtcDateTime;
+            // Example: a modification time two days ahead of the server clock fails this check,
+            // and the upload moment is used instead.
+            if (utc < DateTime.UtcNow.AddDays(1)) taken = M.Local(utc).ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture);
+        }
+        // Without any date the upload moment stands in.
+        return taken.Length == 0 ? M.NowLocal : taken;
+    }
+
+    /// <summary>Inserts the row of a stored photo or video and hangs its topic tag on it.</summary>
+    internal static async Task AddRowAsync(MomentsStore store, Viewer v, Dictionary<string, object?> row, bool pending, long albumId, long tagId, CancellationToken ct)
+    {
         // Width and height are clamped to 0..20000. size is the length of the main stored file
         // after stripping. approved_at stays null while the photo is pending.
-        var id = await store.Photos.InsertAsync(new Dictionary<string, object?>
-        {
-            ["guest_id"] = v.Id, ["file"] = fileName, ["view"] = viewName, ["thumb"] = thumbName,
-            ["file_name"] = label, ["size"] = (long)(origBytes ?? viewBytes)!.Length,
-            ["width"] = Math.Clamp(width, 0, 20_000), ["height"] = Math.Clamp(height, 0, 20_000),
-            ["taken"] = taken, ["caption"] = "", ["status"] = pending ? "pending" : "approved",
-            ["featured"] = false, ["created"] = DateTime.UtcNow, ["approved_at"] = pending ? null : DateTime.UtcNow,
-            ["album_id"] = albumId,
-        }, ct);
+        row["guest_id"] = v.Id; row["caption"] = ""; row["status"] = pending ? "pending" : "approved";
+        row["featured"] = false; row["created"] = DateTime.UtcNow; row["approved_at"] = pending ? null : DateTime.UtcNow;
+        row["album_id"] = albumId;
+        var id = await store.Photos.InsertAsync(row, ct);
         // The tag link needs the new row's Id, so it comes after the insert.
         if (tagId > 0) await store.AddTagAsync(id, tagId, v.Id, ct);
-        return null;
     }
 
     /// <summary>

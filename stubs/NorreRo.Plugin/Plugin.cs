@@ -107,9 +107,9 @@ public class RequestData
     public UploadedFile? File(string field) => Files.FirstOrDefault(f => f.Field == field);
 }
 
-public sealed class UploadedFile(string field, string fileName, long length, Func<Stream> open)
+public sealed class UploadedFile(string fieldName, string fileName, long length, Func<Stream> open)
 {
-    public string Field => field;
+    public string Field => fieldName;
     public string FileName => fileName;
     public long Length => length;
     public Stream OpenRead() => open();
