@@ -60,8 +60,10 @@ public sealed class Files(string root) : IPluginFiles
     {
         var full = Full(path);
         Directory.CreateDirectory(Path.GetDirectoryName(full)!);
-        await using var f = File.Create(full);
-        await content.CopyToAsync(f, ct);
+        // Written aside and moved in place, so a file still open for reading can be replaced.
+        var part = full + "." + Guid.NewGuid().ToString("N") + ".part";
+        await using (var f = File.Create(part)) await content.CopyToAsync(f, ct);
+        File.Move(part, full, true);
     }
 
     public Task<Stream?> OpenAsync(string path, CancellationToken ct) => Task.FromResult<Stream?>(File.Exists(Full(path)) ? File.OpenRead(Full(path)) : null);

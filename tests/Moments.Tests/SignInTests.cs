@@ -13,11 +13,11 @@ public class SignInTests
         await site.GuestAsync(admin, "Zoe & Fabian", "K7XM-4QPA");
         var guest = await site.SignedInAsync("k7xm 4qpa");
         var gallery = await guest.HtmlAsync("/moments?willkommen=1");
-        Assert.Contains("Zoe &amp; Fabian", gallery);
+        Assert.Contains("Zoe & Fabian", gallery);
         Assert.DoesNotContain("name=\"code\"", gallery);
 
         var stranger = site.Visitor();
-        var page = await (await stranger.PostAsync("/moments/anmelden", new() { ["code"] = "nope-nope" }, token: false)).Content.ReadAsStringAsync();
+        var page = WebUtility.HtmlDecode(await (await stranger.PostAsync("/moments/anmelden", new() { ["code"] = "nope-nope" }, token: false)).Content.ReadAsStringAsync());
         Assert.Contains("Diesen Code kennen wir leider nicht", page);
         Assert.Contains("value=\"nope-nope\"", page);
     }

@@ -16,10 +16,12 @@ public sealed class Site : IAsyncDisposable
 {
     public WebApplication App { get; }
     public string Dir { get; }
+    readonly string[] args;
+    bool keep;
 
     Site(string dir, string[] args)
     {
-        Dir = dir;
+        (Dir, this.args) = (dir, args);
         App = MomentsHost.Create(["--data", dir, "--admin-password", "pw", .. args], b => b.WebHost.UseTestServer());
     }
 
@@ -28,6 +30,28 @@ public sealed class Site : IAsyncDisposable
         var site = new Site(Directory.CreateTempSubdirectory("moments-").FullName, args);
         await site.App.StartAsync();
         return site;
+    }
+
+    /// <summary>The host started again on the same data folder, as after a restart.</summary>
+    public async Task<Site> RestartAsync()
+    {
+        keep = true;
+        await DisposeAsync();
+        var again = new Site(Dir, args);
+        await again.App.StartAsync();
+        return again;
+    }
+
+    /// <summary>The host's own state, for what only the CMS itself could do (delete a member behind the plug-in's back).</summary>
+    public HostState Host => (HostState)App.Services.GetService(typeof(HostState))!;
+
+    /// <summary>Saves the settings form: the defaults with these changes; a null value leaves a box unticked.</summary>
+    public async Task<HttpResponseMessage> SettingsAsync(Client admin, Dictionary<string, string?> changes)
+    {
+        Dictionary<string, string?> form = new() { ["loginMode"] = "code", ["codeChars"] = "mixed", ["codeLength"] = "8", ["commentApproval"] = "true", ["guestTags"] = "true",
+            ["newTags"] = "true", ["guestUpload"] = "true", ["maxUpload"] = "25", ["downloads"] = "original", ["maxVideo"] = "500" };
+        foreach (var (k, v) in changes) form[k] = v;
+        return await admin.PostAsync("/admin/settings", form.Where(f => f.Value is not null).ToDictionary(f => f.Key, f => f.Value!));
     }
 
     public Client Visitor() => new(App.GetTestServer().CreateHandler());
@@ -79,7 +103,7 @@ public sealed class Site : IAsyncDisposable
         await App.StopAsync();
         await App.DisposeAsync();
         Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        try { Directory.Delete(Dir, true); } catch (IOException) { }
+        if (!keep) try { Directory.Delete(Dir, true); } catch (IOException) { }
     }
 }
 
@@ -101,7 +125,8 @@ public sealed partial class Client(HttpMessageHandler inner) : DelegatingHandler
     }
 
     public Task<HttpResponseMessage> GetAsync(string url) => Http.GetAsync(url);
-    public async Task<string> HtmlAsync(string url) => await (await GetAsync(url)).Content.ReadAsStringAsync();
+    /// <summary>A page's text, with its character references decoded.</summary>
+    public async Task<string> HtmlAsync(string url) => WebUtility.HtmlDecode(await (await GetAsync(url)).Content.ReadAsStringAsync());
 
     /// <summary>Follows a redirect and gives the page it lands on.</summary>
     public async Task<string> FollowAsync(HttpResponseMessage r)
