@@ -33,7 +33,7 @@ public class MediaTests
         PngChunk("IHDR", B(BE32(3), BE32(2), 8, 2, 0, 0, 0)), withText ? PngChunk("tEXt", B("GPS\0", "47.3,8.5")) : [],
         PngChunk("IDAT", [1, 2, 3]), PngChunk("IEND", []));
 
-    static byte[] WebP()
+    public static byte[] WebP()
     {
         var body = B("WEBP", "VP8X", U32(10), 0x08, 0, 0, 0, 99, 0, 0, 49, 0, 0, "EXIF", U32(5), "GPS!!", 0, "VP8L", U32(5), 0x2F, 0, 0, 0, 0, 0);
         return B("RIFF", U32((uint)body.Length), body);
