@@ -6,16 +6,6 @@ namespace Moments.Tests;
 /// <summary>J2–J16: the guest area, each job started as a guest or an admin starts it.</summary>
 public class GuestAreaTests
 {
-    /// <summary>A site with one household signed in and one approved photo of theirs.</summary>
-    static async Task<(Site Site, Client Admin, Client Guest, long Photo)> GalleryAsync()
-    {
-        var site = await Site.StartAsync();
-        var admin = await site.AdminAsync();
-        await site.GuestAsync(admin, "Meyer", "MEYER123", people: "Anna, Ben");
-        var guest = await site.SignedInAsync("MEYER123");
-        return (site, admin, guest, await site.UploadAsync(guest));
-    }
-
     static string Location(HttpResponseMessage r) => r.Headers.Location!.OriginalString;
 
     [Fact]
@@ -46,7 +36,7 @@ public class GuestAreaTests
     [Fact]
     public async Task J3_signing_out_ends_the_guests_session()
     {
-        var (site, _, guest, _) = await GalleryAsync();
+        var (site, _, guest, _) = await Site.GalleryAsync();
         await using var _s = site;
         var r = await guest.GetAsync("/moments/abmelden");
         Assert.Equal("/", Location(r));
@@ -57,7 +47,7 @@ public class GuestAreaTests
     [Fact]
     public async Task J4_the_gallery_lists_photos_and_loads_the_next_part_as_json()
     {
-        var (site, admin, guest, photo) = await GalleryAsync();
+        var (site, admin, guest, photo) = await Site.GalleryAsync();
         await using var _s = site;
         Assert.Contains($"href=\"/moments/foto/{photo}?alle=1\"", await guest.HtmlAsync("/moments?alle=1"));
         var part = await guest.JsonAsync(await guest.GetAsync("/moments?alle=1&seite=1&teil=1"));
@@ -70,7 +60,7 @@ public class GuestAreaTests
     [Fact]
     public async Task J5_one_photo_has_its_page_and_hidden_ones_are_not_found()
     {
-        var (site, admin, guest, photo) = await GalleryAsync();
+        var (site, admin, guest, photo) = await Site.GalleryAsync();
         await using var _s = site;
         Assert.Contains($"/moments/bild/{photo}/v", await guest.HtmlAsync("/moments/foto/" + photo));
         Assert.Equal(HttpStatusCode.NotFound, (await guest.GetAsync("/moments/foto/-1")).StatusCode);
@@ -80,7 +70,7 @@ public class GuestAreaTests
     [Fact]
     public async Task J6_a_heart_is_given_and_counted()
     {
-        var (site, _, guest, photo) = await GalleryAsync();
+        var (site, _, guest, photo) = await Site.GalleryAsync();
         await using var _s = site;
         Assert.EndsWith("ok=herz", Location(await guest.PostAsync("/moments/foto/" + photo, new() { ["action"] = "heart" })));
         var json = await guest.JsonAsync(await guest.PostAsync("/moments/foto/" + photo, new() { ["action"] = "heart", ["ajax"] = "1" }));
@@ -91,7 +81,7 @@ public class GuestAreaTests
     [Fact]
     public async Task J7_a_comment_is_written_and_deleted()
     {
-        var (site, admin, guest, photo) = await GalleryAsync();
+        var (site, admin, guest, photo) = await Site.GalleryAsync();
         await using var _s = site;
         var url = "/moments/foto/" + photo;
         Assert.EndsWith("ok=kommentar-pruefung", Location(await guest.PostAsync(url, new() { ["action"] = "comment", ["text"] = "Toll!" })));
@@ -103,7 +93,7 @@ public class GuestAreaTests
     [Fact]
     public async Task J8_a_person_on_the_guest_list_is_tagged_and_untagged()
     {
-        var (site, admin, guest, photo) = await GalleryAsync();
+        var (site, admin, guest, photo) = await Site.GalleryAsync();
         await using var _s = site;
         var url = "/moments/foto/" + photo;
         Assert.EndsWith("ok=markiert", Location(await guest.PostAsync(url, new() { ["action"] = "tag", ["tag"] = "anna" })));
@@ -117,7 +107,7 @@ public class GuestAreaTests
     [Fact]
     public async Task J9_the_owner_changes_the_caption_and_deletes_the_photo()
     {
-        var (site, admin, guest, photo) = await GalleryAsync();
+        var (site, admin, guest, photo) = await Site.GalleryAsync();
         await using var _s = site;
         var url = "/moments/foto/" + photo;
         Assert.EndsWith("ok=text", Location(await guest.PostAsync(url, new() { ["action"] = "caption", ["caption"] = "Am See" })));
@@ -131,7 +121,7 @@ public class GuestAreaTests
     [Fact]
     public async Task J10_an_admin_moderates_on_the_photo_page_and_a_guest_cannot()
     {
-        var (site, admin, guest, photo) = await GalleryAsync();
+        var (site, admin, guest, photo) = await Site.GalleryAsync();
         await using var _s = site;
         var url = "/moments/foto/" + photo;
         Assert.Equal(url, Location(await guest.PostAsync(url, new() { ["action"] = "hide" })));
@@ -145,7 +135,7 @@ public class GuestAreaTests
     [Fact]
     public async Task J11_my_photos_shows_every_upload_with_its_state()
     {
-        var (site, admin, guest, photo) = await GalleryAsync();
+        var (site, admin, guest, photo) = await Site.GalleryAsync();
         await using var _s = site;
         await site.SettingsAsync(admin, new() { ["uploadApproval"] = "true" });
         await site.UploadAsync(guest);
@@ -158,7 +148,7 @@ public class GuestAreaTests
     [Fact]
     public async Task J12_jpeg_png_and_webp_photos_are_uploaded_with_their_renditions()
     {
-        var (site, admin, guest, _) = await GalleryAsync();
+        var (site, admin, guest, _) = await Site.GalleryAsync();
         await using var _s = site;
         var r = await guest.PostAsync("/moments/hochladen", new() { ["action"] = "upload", ["ajax"] = "1", ["w"] = "3", ["h"] = "2" },
             files: [("file", "bild.png", MediaTests.Png()), ("view", "view.jpg", MediaTests.Jpeg()), ("thumb", "thumb.jpg", MediaTests.Jpeg())]);
@@ -192,7 +182,7 @@ public class GuestAreaTests
     [Fact]
     public async Task J13_a_video_arrives_in_pieces_and_plays()
     {
-        var (site, admin, guest, _) = await GalleryAsync();
+        var (site, admin, guest, _) = await Site.GalleryAsync();
         await using var _s = site;
         await site.SettingsAsync(admin, new() { ["videos"] = "true" });
         var id = await VideoAsync(site, guest);
@@ -207,7 +197,7 @@ public class GuestAreaTests
     [Fact]
     public async Task J14_images_are_served_with_an_etag_and_answer_304()
     {
-        var (site, _, guest, photo) = await GalleryAsync();
+        var (site, _, guest, photo) = await Site.GalleryAsync();
         await using var _s = site;
         var r = await guest.GetAsync($"/moments/bild/{photo}/t");
         Assert.Equal("image/jpeg", r.Content.Headers.ContentType?.MediaType);
@@ -222,7 +212,7 @@ public class GuestAreaTests
     [Fact]
     public async Task J15_a_photo_is_downloaded_as_the_setting_allows()
     {
-        var (site, admin, guest, photo) = await GalleryAsync();
+        var (site, admin, guest, photo) = await Site.GalleryAsync();
         await using var _s = site;
         var r = await guest.GetAsync($"/moments/download/{photo}");
         Assert.Equal("attachment", r.Content.Headers.ContentDisposition?.DispositionType);
@@ -236,7 +226,7 @@ public class GuestAreaTests
     [Fact]
     public async Task J16_admins_print_the_access_cards_and_nobody_else_sees_them()
     {
-        var (site, admin, guest, _) = await GalleryAsync();
+        var (site, admin, guest, _) = await Site.GalleryAsync();
         await using var _s = site;
         var r = await admin.GetAsync("/moments/karten?ids=1,x,,-2");
         Assert.Equal("no-store", r.Headers.CacheControl?.ToString());

@@ -5,15 +5,6 @@ namespace Moments.Tests;
 /// <summary>J33–J39: the named operations, each family with its undo step run twice.</summary>
 public class OpsTests
 {
-    static async Task<(Site Site, Client Admin, Client Guest, long Photo)> GalleryAsync()
-    {
-        var site = await Site.StartAsync();
-        var admin = await site.AdminAsync();
-        await site.GuestAsync(admin, "Meyer", "MEYER123", people: "Zoe, Ben");
-        var guest = await site.SignedInAsync("MEYER123");
-        return (site, admin, guest, await site.UploadAsync(guest));
-    }
-
     /// <summary>Runs the undo step of an applied answer; with twice, again, when it has nothing left to do.</summary>
     static async Task UndoAsync(Site site, Client admin, JsonNode applied, bool twice = true)
     {
@@ -26,7 +17,7 @@ public class OpsTests
     [Fact]
     public async Task J33_the_read_operations_answer_without_codes_or_passwords()
     {
-        var (site, admin, _, photo) = await GalleryAsync();
+        var (site, admin, _, photo) = await Site.GalleryAsync();
         await using var _s = site;
         Assert.Contains("album.list", await admin.HtmlAsync("/admin/ops"));
         var guests = await site.OpAsync(admin, "guest.list", "{\"search\":\"ben\"}");
@@ -42,7 +33,7 @@ public class OpsTests
     [Fact]
     public async Task J34_an_album_created_by_operation_is_undone()
     {
-        var (site, admin, _, photo) = await GalleryAsync();
+        var (site, admin, _, photo) = await Site.GalleryAsync();
         await using var _s = site;
         var created = await site.OpAsync(admin, "album.create", "{\"name\":\"Fotobox\",\"guests\":true}");
         Assert.Equal("skipped-exists", (string)(await site.OpAsync(admin, "album.create", "{\"name\":\"fotobox\"}"))["status"]!);
@@ -58,7 +49,7 @@ public class OpsTests
     [Fact]
     public async Task J35_a_household_made_and_changed_by_operation_is_undone()
     {
-        var (site, admin, _, _) = await GalleryAsync();
+        var (site, admin, _, _) = await Site.GalleryAsync();
         await using var _s = site;
         var created = await site.OpAsync(admin, "guest.create", "{\"name\":\"Huber\",\"table\":\"7\"}");
         var id = created["data"]!["id"]!.ToString();
@@ -72,7 +63,7 @@ public class OpsTests
     [Fact]
     public async Task J36_a_photo_changed_by_operation_is_restored()
     {
-        var (site, admin, _, photo) = await GalleryAsync();
+        var (site, admin, _, photo) = await Site.GalleryAsync();
         await using var _s = site;
         Assert.Equal("failed", (string)(await site.OpAsync(admin, "photo.update", $"{{\"id\":{photo},\"album_id\":999}}"))["status"]!);
         var changed = await site.OpAsync(admin, "photo.update", $"{{\"id\":{photo},\"status\":\"hidden\",\"featured\":true,\"caption\":\"Tanz\"}}");
@@ -85,7 +76,7 @@ public class OpsTests
     [Fact]
     public async Task J37_a_tag_set_by_operation_is_undone_and_set_again()
     {
-        var (site, admin, _, photo) = await GalleryAsync();
+        var (site, admin, _, photo) = await Site.GalleryAsync();
         await using var _s = site;
         var tagged = await site.OpAsync(admin, "photo.tag", $"{{\"id\":{photo},\"name\":\"zoe\"}}");
         Assert.Equal("skipped-exists", (string)(await site.OpAsync(admin, "photo.tag", $"{{\"id\":{photo},\"name\":\"Zoe\"}}"))["status"]!);
@@ -98,7 +89,7 @@ public class OpsTests
     [Fact]
     public async Task J38_a_comment_approved_by_operation_goes_back_to_the_queue()
     {
-        var (site, admin, guest, photo) = await GalleryAsync();
+        var (site, admin, guest, photo) = await Site.GalleryAsync();
         await using var _s = site;
         await guest.PostAsync("/moments/foto/" + photo, new() { ["action"] = "comment", ["text"] = "Hallo" });
         var id = (await site.OpAsync(admin, "comment.list", "{}"))["data"]![0]!["id"]!.ToString();
@@ -110,7 +101,7 @@ public class OpsTests
     [Fact]
     public async Task J39_a_renamed_tag_gets_its_old_name_back()
     {
-        var (site, admin, _, photo) = await GalleryAsync();
+        var (site, admin, _, photo) = await Site.GalleryAsync();
         await using var _s = site;
         var tag = (await site.OpAsync(admin, "photo.tag", $"{{\"id\":{photo},\"name\":\"Ben\"}}"))["data"]!["tag_id"]!.ToString();
         await site.OpAsync(admin, "photo.tag", $"{{\"id\":{photo},\"name\":\"Torte\"}}");

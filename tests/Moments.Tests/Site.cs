@@ -64,6 +64,16 @@ public sealed class Site : IAsyncDisposable
         return c;
     }
 
+    /// <summary>A site with one household (people Anna, Ben and Zoe) signed in and one approved photo of theirs.</summary>
+    public static async Task<(Site Site, Client Admin, Client Guest, long Photo)> GalleryAsync()
+    {
+        var site = await StartAsync();
+        var admin = await site.AdminAsync();
+        await site.GuestAsync(admin, "Meyer", "MEYER123", people: "Anna, Ben, Zoe");
+        var guest = await site.SignedInAsync("MEYER123");
+        return (site, admin, guest, await site.UploadAsync(guest));
+    }
+
     /// <summary>A household made on the admin page, with a code typed there; its id.</summary>
     public async Task<long> GuestAsync(Client admin, string name, string code, string people = "", string login = "", string password = "")
     {
