@@ -37,7 +37,7 @@ public static class MomentsSettings
         Add("Files", "uploadTags", SettingKind.List, "", add: "moments.set.uploadTagsAdd");
         Add("Files", "uploadTagsLabel", SettingKind.Text, "");
         Add("Files", "videos", SettingKind.Bool, "false");
-        Add("Files", "maxVideo", SettingKind.Number, "500", min: 1, max: 4000);
+        Add("Files", "maxVideo", SettingKind.Number, "500", min: 1, max: 2000);
     }
 
     static string Text(IPluginContext ctx, string key) => (ctx.Settings.Get(key) ?? "").Trim();

@@ -23,7 +23,7 @@ public static class MomentsVideo
     const string Session = "video.";
 
     public static bool Allowed(IPluginContext ctx) => ctx.Settings.GetBool("videos");
-    public static long MaxBytes(IPluginContext ctx) => MomentsSettings.Megabytes(ctx, "maxVideo", 500, 4000);
+    public static long MaxBytes(IPluginContext ctx) => MomentsSettings.Megabytes(ctx, "maxVideo", 500, 2000);
 
     /// <summary>A grey poster with a play sign, for a video that has no still yet.</summary>
     public static byte[] Placeholder { get; } = Encoding.UTF8.GetBytes(

@@ -55,6 +55,10 @@ public class GuestAreaTests
         Assert.Equal("", (string)part["next"]!);
         Assert.Equal("/moments", Location(await guest.GetAsync("/moments?album=999")));
         Assert.Equal(HttpStatusCode.Forbidden, (await site.Visitor().GetAsync("/moments?teil=1")).StatusCode);
+        await admin.PostAsync("/admin/p/moments/albums", new() { ["action"] = "add", ["name"] = "Gäste", ["guests"] = "on" });
+        var start = await guest.HtmlAsync("/moments");
+        Assert.Contains("mo-albums", start);
+        Assert.Contains("?album=", start);
     }
 
     [Fact]
