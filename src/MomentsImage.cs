@@ -14,7 +14,7 @@ public static class MomentsImage
 {
     static readonly byte[] PngSignature = [0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A];
 
-    static bool At(byte[] b, int i, string ascii) => i >= 0 && i + ascii.Length <= b.Length && Encoding.ASCII.GetString(b, i, ascii.Length) == ascii;
+    internal static bool At(byte[] b, int i, string ascii) => i >= 0 && i + ascii.Length <= b.Length && Encoding.ASCII.GetString(b, i, ascii.Length) == ascii;
 
     /// <summary>".jpg", ".png" or ".webp" by the magic bytes, "" for anything else.</summary>
     public static string Sniff(byte[] bytes)

@@ -113,7 +113,7 @@ public static class MomentsVideo
             await s.ReadExactlyAsync(bytes.AsMemory((int)((long)n * Chunk), (int)Math.Min(Chunk, size - (long)n * Chunk)), ct);
         }
         await DropAsync(ctx, store, row, parts, ct);
-        if (!(At(bytes, 4, "ftyp") || bytes.Length >= 4 && BinaryPrimitives.ReadUInt32BigEndian(bytes) == 0x1A45DFA3))
+        if (!(MomentsImage.At(bytes, 4, "ftyp") || bytes.Length >= 4 && BinaryPrimitives.ReadUInt32BigEndian(bytes) == 0x1A45DFA3))
             return (ctx.T("moments.video.format", name), pending);
         StripLocation(bytes, 0, bytes.Length);
 
@@ -184,8 +184,6 @@ public static class MomentsVideo
         for (var n = 0; n < parts; n++) await ctx.Files.DeleteAsync(Piece(row.Text("name")[Session.Length..], n), ct);
         await store.Meta.DeleteAsync(row.Id, ct);
     }
-
-    static bool At(byte[] b, long i, string ascii) => i >= 0 && i + ascii.Length <= b.Length && Encoding.ASCII.GetString(b, (int)i, ascii.Length) == ascii;
 
     /// <summary>
     /// Renames the location boxes (©xyz, loci) of an MP4 or MOV to free, in place, looking inside

@@ -69,8 +69,6 @@ public sealed class Files(string root) : IPluginFiles
     public Task<Stream?> OpenAsync(string path, CancellationToken ct) => Task.FromResult<Stream?>(File.Exists(Full(path)) ? File.OpenRead(Full(path)) : null);
 
     public Task DeleteAsync(string path, CancellationToken ct) { File.Delete(Full(path)); return Task.CompletedTask; }
-
-    public bool Exists(string path) => File.Exists(Full(path));
 }
 
 /// <summary>One call of the plug-in: a request, an event, a job or the load step.</summary>
