@@ -95,7 +95,7 @@ public sealed class HostContext(HostState host, HttpContext? http, RequestData r
     public static string Token(HttpContext http)
     {
         var t = http.RequestServices.GetRequiredService<IAntiforgery>().GetAndStoreTokens(http);
-        return $"<input type=\"hidden\" name=\"{t.FormFieldName}\" value=\"{System.Net.WebUtility.HtmlEncode(t.RequestToken)}\">";
+        return $"<input type=\"hidden\" name=\"{t.FormFieldName}\" value=\"{Html.E(t.RequestToken)}\">";
     }
 
     public MemberAccount? Member

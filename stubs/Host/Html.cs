@@ -10,7 +10,7 @@ namespace NorreRo.Host;
 
 public static class Html
 {
-    static string E(string? s) => WebUtility.HtmlEncode(s ?? "");
+    public static string E(string? s) => WebUtility.HtmlEncode(s ?? "");
 
     const string Style = "<style>:root{--accent:#8f6747;--line:rgba(0,0,0,.12);--bg-alt:#f5efe7;--muted:#6f6259;--ink:#2b211b;--bg:#fff;--btn-text:#fff}"
         + "body{font-family:system-ui,sans-serif;margin:0;color:var(--ink)}header{display:flex;gap:1rem;align-items:center;padding:.6rem 1rem;border-bottom:1px solid var(--line)}"

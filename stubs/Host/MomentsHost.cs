@@ -284,32 +284,31 @@ public static class MomentsHost
     {
         var p = host.Plugin;
         var badge = p.SectionBadge is null ? null : await p.SectionBadge(ctx, default);
-        var links = p.Links.Select(l => $"<a href=\"{(l.Path == "_settings" ? "/admin/settings" : "/admin/p/" + p.SectionSlug + "/" + l.Path)}\">{System.Net.WebUtility.HtmlEncode(host.T(l.LabelKey))}</a>"
-            + (l.Badge && badge is not null ? $" <span class=\"badge\" data-badge>{System.Net.WebUtility.HtmlEncode(badge)}</span>" : ""));
+        var links = p.Links.Select(l => $"<a href=\"{(l.Path == "_settings" ? "/admin/settings" : "/admin/p/" + p.SectionSlug + "/" + l.Path)}\">{Html.E(host.T(l.LabelKey))}</a>"
+            + (l.Badge && badge is not null ? $" <span class=\"badge\" data-badge>{Html.E(badge)}</span>" : ""));
         return "<nav class=\"admin-nav\"><a href=\"/admin\">Admin</a> · " + p.SectionTitle + ": " + string.Join(" · ", links) + " · <a href=\"/admin/members\">Members</a></nav>";
     }
 
     static string SettingsForm(HostState host, string token)
     {
-        string E(string? s) => System.Net.WebUtility.HtmlEncode(s ?? "");
         var sb = new StringBuilder("<h1>Settings</h1><form method=\"post\">").Append(token);
         foreach (var group in host.Plugin.SettingSpecs.GroupBy(s => s.Group))
         {
-            sb.Append("<fieldset><legend>").Append(E(host.T(group.Key))).Append("</legend>");
+            sb.Append("<fieldset><legend>").Append(Html.E(host.T(group.Key))).Append("</legend>");
             foreach (var s in group)
             {
                 var v = host.Setting(s.Key) ?? "";
-                var name = $"name=\"{E(s.Key)}\"";
-                sb.Append("<p><label>").Append(E(host.T(s.LabelKey))).Append("<br>").Append(s.Kind switch
+                var name = $"name=\"{Html.E(s.Key)}\"";
+                sb.Append("<p><label>").Append(Html.E(host.T(s.LabelKey))).Append("<br>").Append(s.Kind switch
                 {
                     SettingKind.Bool => $"<input type=\"checkbox\" {name} value=\"true\"{(v == "true" ? " checked" : "")}>",
-                    SettingKind.TextArea => $"<textarea {name} rows=\"3\">{E(v)}</textarea>",
-                    SettingKind.Number => $"<input type=\"number\" {name} min=\"{s.Min}\" max=\"{s.Max}\" value=\"{E(v)}\">",
-                    SettingKind.Select => $"<select {name}>" + string.Concat(s.Options.Select(o => $"<option value=\"{E(o.Value)}\"{(o.Value == v ? " selected" : "")}>{E(host.T(o.LabelKey))}</option>")) + "</select>",
-                    SettingKind.List => string.Concat(v.Split('\n', StringSplitOptions.RemoveEmptyEntries).Append("").Select(x => $"<input {name} value=\"{E(x)}\"{(x.Length == 0 && s.AddKey is not null ? $" placeholder=\"{E(host.T(s.AddKey))}\"" : "")}> ")),
-                    _ => $"<input {name} value=\"{E(v)}\">",
+                    SettingKind.TextArea => $"<textarea {name} rows=\"3\">{Html.E(v)}</textarea>",
+                    SettingKind.Number => $"<input type=\"number\" {name} min=\"{s.Min}\" max=\"{s.Max}\" value=\"{Html.E(v)}\">",
+                    SettingKind.Select => $"<select {name}>" + string.Concat(s.Options.Select(o => $"<option value=\"{Html.E(o.Value)}\"{(o.Value == v ? " selected" : "")}>{Html.E(host.T(o.LabelKey))}</option>")) + "</select>",
+                    SettingKind.List => string.Concat(v.Split('\n', StringSplitOptions.RemoveEmptyEntries).Append("").Select(x => $"<input {name} value=\"{Html.E(x)}\"{(x.Length == 0 && s.AddKey is not null ? $" placeholder=\"{Html.E(host.T(s.AddKey))}\"" : "")}> ")),
+                    _ => $"<input {name} value=\"{Html.E(v)}\">",
                 }).Append("</label>");
-                if (s.HelpKey is not null) sb.Append("<br><small>").Append(E(host.T(s.HelpKey))).Append("</small>");
+                if (s.HelpKey is not null) sb.Append("<br><small>").Append(Html.E(host.T(s.HelpKey))).Append("</small>");
                 sb.Append("</p>");
             }
             sb.Append("</fieldset>");
