@@ -1,11 +1,12 @@
 /*
  * Works on the bytes of an uploaded picture, without decoding it: the type from its magic bytes,
- * the shooting time from its EXIF block, the location taken out of a JPEG in place, PNG and WebP
+ * the shooting time from its EXIF block, the location taken out of a JPEG's EXIF and XMP in place, PNG and WebP
  * written again without their metadata chunks, and the size from the frame header.
  */
 using System.Buffers.Binary;
 using System.Globalization;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace NorreRo.Plugin.Moments;
 
@@ -32,8 +33,11 @@ public static class MomentsImage
         _ => "application/octet-stream",
     };
 
-    /// <summary>The JPEG's APP1 Exif blocks: where each TIFF header starts and where its segment ends.</summary>
-    static IEnumerable<(int Tiff, int End)> ExifBlocks(byte[] b)
+    /// <summary>An XMP GPS property (exif:GPSLatitude and the like), its value as an attribute or as the element's text.</summary>
+    static readonly Regex XmpGps = new(@"(?<![/\w])\w+:GPS\w*(?:\s*=\s*""(?<v>[^""]*)""|\s*=\s*'(?<v>[^']*)'|>(?<v>[^<]*)<)");
+
+    /// <summary>The JPEG's APP1 blocks with this header (Exif by default): where each TIFF header, or what follows the header, starts and where its segment ends.</summary>
+    static IEnumerable<(int Tiff, int End)> ExifBlocks(byte[] b, string header = "Exif\0\0")
     {
         var i = 2;
         while (i + 4 <= b.Length && b[i] == 0xFF)
@@ -42,7 +46,7 @@ public static class MomentsImage
             if (marker is 0xD9 or 0xDA) yield break;
             var len = b[i + 2] << 8 | b[i + 3];
             if (len < 2 || i + 2 + len > b.Length) yield break;
-            if (marker == 0xE1 && At(b, i + 4, "Exif\0\0")) yield return (i + 10, i + 2 + len);
+            if (marker == 0xE1 && At(b, i + 4, header)) yield return (i + 4 + header.Length, i + 2 + len);
             i += 2 + len;
         }
     }
@@ -105,7 +109,8 @@ public static class MomentsImage
 
     /// <summary>
     /// Blanks the GPS block of every EXIF segment in place: its entries and the values they point
-    /// at are zeroed and the block holds no entry any more. True when a byte changed.
+    /// at are zeroed and the block holds no entry any more. The GPS properties of an XMP packet are
+    /// overwritten with spaces, so its length stays. True when a byte changed.
     /// </summary>
     public static bool StripLocation(byte[] jpeg)
     {
@@ -129,6 +134,9 @@ public static class MomentsImage
                 changed = true;
             }
         }
+        foreach (var (start, end) in ExifBlocks(jpeg, "http://ns.adobe.com/xap/1.0/\0"))
+            foreach (var value in XmpGps.Matches(Encoding.Latin1.GetString(jpeg, start, end - start)).Select(m => m.Groups["v"]))
+                if (!string.IsNullOrWhiteSpace(value.Value)) { Array.Fill(jpeg, (byte)' ', start + value.Index, value.Length); changed = true; }
         return changed;
     }
 

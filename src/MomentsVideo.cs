@@ -186,25 +186,44 @@ public static class MomentsVideo
     }
 
     /// <summary>
-    /// Renames the location boxes (©xyz, loci) of an MP4 or MOV to free, in place, looking inside
-    /// moov, trak, udta and meta. True when one was found.
+    /// Renames the location boxes (©xyz, loci) of an MP4 or MOV to free and clears their contents, in
+    /// place, looking inside moov, trak, udta and meta (a QuickTime meta has no version and flags, an
+    /// ISO one has); clears the value of a metadata item whose key names the location. True when one
+    /// was found.
     /// </summary>
     public static bool StripLocation(byte[] b, long from, long to)
     {
         var found = false;
+        var located = new HashSet<uint>();
+        foreach (var (i, head, size, type) in Boxes(b, from, to))
+        {
+            if (type is "\u00A9xyz" or "loci") { Encoding.ASCII.GetBytes("free").CopyTo(b, i + 4); Array.Clear(b, (int)i + head, (int)size - head); found = true; }
+            else if (type is "moov" or "trak" or "udta") found |= StripLocation(b, i + head, i + size);
+            else if (type == "meta" && size >= head + 4) found |= StripLocation(b, i + head + (BinaryPrimitives.ReadUInt32BigEndian(b.AsSpan((int)i + head)) == 0 ? 4 : 0), i + size);
+            // keys (version, flags and count, then one box-shaped entry per key, numbered from 1) names the items of ilst.
+            else if (type == "keys")
+                located.UnionWith(Boxes(b, i + head + 8, i + size).Index()
+                    .Where(k => Encoding.Latin1.GetString(b, (int)k.Item.At + 8, (int)k.Item.Size - 8).Contains("location", StringComparison.OrdinalIgnoreCase)).Select(k => (uint)k.Index + 1));
+            else if (type == "ilst")
+                foreach (var item in Boxes(b, i + head, i + size).Where(x => located.Contains(BinaryPrimitives.ReadUInt32BigEndian(b.AsSpan((int)x.At + 4)))))
+                    foreach (var data in Boxes(b, item.At + item.Head, item.At + item.Size).Where(x => x.Type == "data" && x.Size > 16))
+                        if (b.AsSpan((int)data.At + 16, (int)data.Size - 16).ContainsAnyExcept((byte)0)) { Array.Clear(b, (int)data.At + 16, (int)data.Size - 16); found = true; }
+        }
+        return found;
+    }
+
+    /// <summary>The boxes from from to to: where each starts, its header length, its size and its type.</summary>
+    static IEnumerable<(long At, int Head, long Size, string Type)> Boxes(byte[] b, long from, long to)
+    {
         for (var i = from; i + 8 <= to;)
         {
             long size = BinaryPrimitives.ReadUInt32BigEndian(b.AsSpan((int)i));
             var head = 8;
             if (size == 1 && i + 16 <= to) { size = (long)BinaryPrimitives.ReadUInt64BigEndian(b.AsSpan((int)i + 8)); head = 16; }
             else if (size == 0) size = to - i;
-            if (size < head || i + size > to) break;
-            var type = Encoding.Latin1.GetString(b, (int)i + 4, 4);
-            if (type is "\u00A9xyz" or "loci") { Encoding.ASCII.GetBytes("free").CopyTo(b, i + 4); found = true; }
-            else if (type is "moov" or "trak" or "udta") found |= StripLocation(b, i + head, i + size);
-            else if (type == "meta") found |= StripLocation(b, i + head + 4, i + size);
+            if (size < head || i + size > to) yield break;
+            yield return (i, head, size, Encoding.Latin1.GetString(b, (int)i + 4, 4));
             i += size;
         }
-        return found;
     }
 }

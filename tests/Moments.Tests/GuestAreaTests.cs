@@ -172,6 +172,7 @@ public class GuestAreaTests
     {
         var video = new byte[7_000_000];
         Encoding.Latin1.GetBytes("\0\0\0\u0010ftypisom\0\0\0\0").CopyTo(video, 0);
+        MediaTests.Box("moov", MediaTests.Box("udta", MediaTests.Box("loci", "+52.5200+013.4050/"))).CopyTo(video, 16);
         var start = await c.JsonAsync(await c.PostAsync("/moments/hochladen", new() { ["action"] = "vstart", ["ajax"] = "1", ["name"] = "fest.mp4", ["size"] = "7000000" }));
         var id = (string)start["id"]!;
         var chunk = (int)start["chunk"]!;
@@ -192,7 +193,9 @@ public class GuestAreaTests
         var id = await VideoAsync(site, guest);
         var stream = await guest.GetAsync($"/moments/video/{id}");
         Assert.Equal("video/mp4", stream.Content.Headers.ContentType?.MediaType);
-        Assert.Equal(7_000_000, (await stream.Content.ReadAsByteArrayAsync()).Length);
+        var played = await stream.Content.ReadAsByteArrayAsync();
+        Assert.Equal(7_000_000, played.Length);
+        Assert.DoesNotContain("+52.52", Encoding.Latin1.GetString(played));
         Assert.Contains("1:15", await guest.HtmlAsync("/moments?alle=1"));
         var lost = await guest.JsonAsync(await guest.PostAsync("/moments/hochladen", new() { ["action"] = "vpart", ["id"] = new string('a', 32), ["n"] = "0" }));
         Assert.False((bool)lost["ok"]!);
@@ -221,6 +224,7 @@ public class GuestAreaTests
         var r = await guest.GetAsync($"/moments/download/{photo}");
         Assert.Equal("attachment", r.Content.Headers.ContentDisposition?.DispositionType);
         Assert.Equal($"Moments-{photo}.jpg", r.Content.Headers.ContentDisposition?.FileNameStar);
+        Assert.DoesNotContain("47,22", Encoding.Latin1.GetString(await r.Content.ReadAsByteArrayAsync()));
         await site.SettingsAsync(admin, new() { ["downloads"] = "off" });
         await site.GuestAsync(admin, "Huber", "HUBER123");
         Assert.Equal(HttpStatusCode.NotFound, (await (await site.SignedInAsync("HUBER123")).GetAsync($"/moments/download/{photo}")).StatusCode);

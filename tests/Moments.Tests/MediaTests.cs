@@ -13,7 +13,9 @@ public class MediaTests
     static byte[] BE32(uint v) { var b = new byte[4]; BinaryPrimitives.WriteUInt32BigEndian(b, v); return b; }
     static byte[] Entry(int tag, int type, uint count, uint value) => B(U16(tag), U16(type), U32(count), U32(value));
 
-    /// <summary>A JPEG whose EXIF block holds DateTimeOriginal and a GPS latitude, and a 640×480 frame header.</summary>
+    public static byte[] Box(string type, params object[] body) { var b = B(body); return B(BE32((uint)b.Length + 8), type, b); }
+
+    /// <summary>A JPEG whose EXIF block holds DateTimeOriginal and a GPS latitude, whose XMP packet holds a GPS latitude and longitude, and a 640×480 frame header.</summary>
     public static byte[] Jpeg()
     {
         // TIFF: header 8, IFD0 at 8 (2 entries, 30 bytes), Exif IFD at 38 (1 entry, 18), GPS IFD at 56 (2 entries, 30),
@@ -24,7 +26,8 @@ public class MediaTests
             U16(2), Entry(1, 2, 2, 'N'), Entry(2, 5, 3, 106), U32(0),
             "2024:06:01 14:05:09\0", U32(47), U32(1), U32(22), U32(1), U32(3000), U32(100));
         var app1 = B("Exif\0\0", tiff);
-        return B(0xFF, 0xD8, 0xFF, 0xE1, (app1.Length + 2) >> 8, (app1.Length + 2) & 0xFF, app1,
+        var xmp = B("http://ns.adobe.com/xap/1.0/\0", "<rdf:Description exif:GPSLatitude=\"47,22.2N\"><exif:GPSLongitude>8,32.4E</exif:GPSLongitude></rdf:Description>");
+        return B(0xFF, 0xD8, 0xFF, 0xE1, (app1.Length + 2) >> 8, (app1.Length + 2) & 0xFF, app1, 0xFF, 0xE1, 0, xmp.Length + 2, xmp,
             0xFF, 0xC0, 0, 17, 8, 480 >> 8, 480 & 0xFF, 640 >> 8, 640 & 0xFF, 3, new byte[9], 0xFF, 0xD9);
     }
 
@@ -50,6 +53,7 @@ public class MediaTests
         Assert.True(MomentsImage.StripLocation(jpeg));
         Assert.Equal(before, jpeg.Length);
         Assert.DoesNotContain((byte)'N', jpeg.Skip(12 + 56).Take(30));
+        Assert.Contains("exif:GPSLatitude=\"        \"><exif:GPSLongitude>       </", Encoding.Latin1.GetString(jpeg));
         Assert.False(MomentsImage.StripLocation(jpeg));
         Assert.Equal("2024-06-01T14:05:09", MomentsImage.TakenAt(jpeg));
     }
@@ -78,12 +82,23 @@ public class MediaTests
     }
 
     [Fact]
-    public void An_mp4_loses_its_location_box()
+    public void An_mp4_and_a_mov_lose_their_location_boxes_and_location_keys()
     {
-        var xyz = B(BE32(21), "\u00A9xyz", "+47.37+008.54");
-        var mp4 = B(BE32(16), "ftypisom", U32(0), BE32((uint)(16 + xyz.Length)), "moov", BE32((uint)(8 + xyz.Length)), "udta", xyz);
-        Assert.True(MomentsVideo.StripLocation(mp4, 0, mp4.Length));
-        Assert.Contains("free+47", Encoding.Latin1.GetString(mp4));
-        Assert.DoesNotContain("\u00A9xyz", Encoding.Latin1.GetString(mp4));
+        var hdlr = Box("hdlr", U32(0), U32(0), "mdta", new byte[13]);
+        var keys = Box("keys", U32(0), BE32(2), Box("mdta", "com.apple.quicktime.make"), Box("mdta", "com.apple.quicktime.location.ISO6709"));
+        var ilst = Box("ilst", Box("\0\0\0\u0001", Box("data", BE32(1), U32(0), "Apple")), Box("\0\0\0\u0002", Box("data", BE32(1), U32(0), "+52.5200+013.4050/")));
+        // A QuickTime meta as phones write it, then an ISO meta with its version and flags.
+        foreach (var meta in new[] { Box("meta", hdlr, keys, ilst), Box("meta", U32(0), hdlr, keys, ilst) })
+        {
+            var mp4 = B(Box("ftyp", "isom", U32(0)), Box("moov", Box("udta", Box("\u00A9xyz", "+47.37+008.54"), Box("loci", U32(0), "+48.8566+002.3522/")), meta));
+            Assert.True(MomentsVideo.StripLocation(mp4, 0, mp4.Length));
+            var text = Encoding.Latin1.GetString(mp4);
+            Assert.DoesNotContain("\u00A9xyz", text);
+            Assert.DoesNotContain("+47.37", text);
+            Assert.DoesNotContain("+48.85", text);
+            Assert.DoesNotContain("+52.52", text);
+            Assert.Contains("Apple", text);
+            Assert.False(MomentsVideo.StripLocation(mp4, 0, mp4.Length));
+        }
     }
 }
