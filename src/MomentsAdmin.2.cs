@@ -194,7 +194,8 @@ public static partial class MomentsAdmin
                 // origin, author and album, so a search for any of them finds the row.
                 return Ui.RowFor(p.Caption + " " + p.File + " " + p.FileName + " "
                     + MomentsPublic.AuthorName(ctx, p.GuestId, guests) + " " + Where(p.AlbumId),
-                    Ui.Img(B + "/bild/" + p.Id + "/t", "", 48), MomentsPublic.AuthorName(ctx, p.GuestId, guests), Where(p.AlbumId),
+                    Ui.Img(B + "/bild/" + p.Id + "/t", "", 48), p.Caption.Length > 0 ? p.Caption : p.FileName,
+                    MomentsPublic.AuthorName(ctx, p.GuestId, guests), Where(p.AlbumId),
                     p.Taken.Length > 0 ? M.Taken(ctx, p.Taken) : M.Stamp(p.Created), reactions == 0 ? "—" : reactions.ToString(),
                     StatusBadge(ctx, p),
                     Ui.Link(ctx.T("moments.edit"), "/admin/p/moments/photos/" + p.Id));

@@ -196,7 +196,7 @@ public static partial class MomentsAdmin
                             (ctx.T("moments.photo.dimensions"), photo.Width > 0 ? ctx.T("moments.photo.dimensionsValue", M.N(photo.Width), M.N(photo.Height)) : "–"),
                             (ctx.T("moments.photo.uploadedAt"), M.Stamp(photo.Created)),
                             (ctx.T("moments.photo.approvedAt"), photo.ApprovedAt is null ? "–" : M.Stamp(photo.ApprovedAt)),
-                            (ctx.T("moments.photo.hearts"), hearts.Count == 0 ? "–" : string.Join(", ", hearts.Select(id => guestById.TryGetValue(id, out var gst) ? MomentsPublic.AuthorName(ctx, id, guestById) : ctx.T("moments.aGuest")))))),
+                            (ctx.T("moments.photo.hearts"), hearts.Count == 0 ? "–" : string.Join(", ", hearts.Select(id => MomentsPublic.AuthorName(ctx, id, guestById)))))),
                     Ui.Card($"{ctx.T("moments.comments")} ({comments.Count})",
                         comments.Count == 0 ? Ui.Muted(ctx.T("moments.noneYet"))
                             : Ui.Table(

@@ -1339,7 +1339,7 @@ public static class MomentsPublic
         sb.Append("</figure>");
 
         sb.Append("<div class=\"mo-detail\"><div class=\"mo-info\" id=\"mo-info\">");
-        sb.Append("<div class=\"mo-by\"><span class=\"mo-avatar\">").Append(M.H(M.Initials(author))).Append("</span><div><strong>").Append(M.H(author)).Append("</strong><small>").Append(M.H(M.Taken(ctx, p.Taken))).Append("</small></div></div>");
+        sb.Append("<div class=\"mo-by\"><span class=\"mo-avatar\">").Append(M.H(M.Initials(author))).Append("</span><div><strong><a href=\"").Append(Base).Append("?von=").Append(p.GuestId == 0 ? "gastgeber" : M.N(p.GuestId)).Append("\">").Append(M.H(author)).Append("</a></strong><small>").Append(M.H(M.Taken(ctx, p.Taken))).Append("</small></div></div>");
         if (p.AlbumId > 0 && await store.AlbumAsync(p.AlbumId, ct) is { } inAlbum2)
             sb.Append("<p class=\"mo-in-album\"><i class=\"ti ti-album\" aria-hidden=\"true\"></i> ").Append(ctx.T("moments.album")).Append(" <a href=\"").Append(Base).Append("?album=").Append(inAlbum2.Id).Append("\">").Append(M.H(inAlbum2.Name)).Append("</a></p>");
         if (p.Caption.Length > 0)

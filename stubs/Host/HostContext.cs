@@ -22,7 +22,7 @@ public sealed class HostState(SqliteData data, Registry plugin, string filesRoot
 
     public void CreateOwnTables()
     {
-        data.Exec("CREATE TABLE IF NOT EXISTS host_members (id INTEGER PRIMARY KEY, email TEXT NOT NULL UNIQUE COLLATE NOCASE, name TEXT, active INTEGER NOT NULL DEFAULT 1, two_factor INTEGER NOT NULL DEFAULT 0)");
+        data.Exec("CREATE TABLE IF NOT EXISTS host_members (id INTEGER PRIMARY KEY AUTOINCREMENT, email TEXT NOT NULL UNIQUE COLLATE NOCASE, name TEXT, active INTEGER NOT NULL DEFAULT 1, two_factor INTEGER NOT NULL DEFAULT 0)");
         data.Exec("CREATE TABLE IF NOT EXISTS host_sessions (token TEXT PRIMARY KEY, member_id INTEGER NOT NULL)");
         data.Exec("CREATE TABLE IF NOT EXISTS host_settings (key TEXT PRIMARY KEY, value TEXT)");
     }

@@ -48,7 +48,7 @@ public sealed class SqliteData(string connection) : IPluginData, IDataBuilder
         var t = columns(new TableBuilder());
         tables[name] = [.. t.Columns.Select(c => c.Name), "id"];
         var cols = string.Join(", ", t.Columns.Select(c => $"\"{c.Name}\" {c.Type}{(c.Required ? " NOT NULL" : "")}{(c.Default is null ? "" : " DEFAULT " + (c.Type == "TEXT" ? "'" + c.Default.Replace("'", "''") + "'" : long.Parse(c.Default, CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture)))}"));
-        Exec($"CREATE TABLE IF NOT EXISTS \"{name}\" (id INTEGER PRIMARY KEY, {cols})");
+        Exec($"CREATE TABLE IF NOT EXISTS \"{name}\" (id INTEGER PRIMARY KEY AUTOINCREMENT, {cols})");
         foreach (var (unique, idx) in t.Indexes)
             Exec($"CREATE {(unique ? "UNIQUE " : "")}INDEX IF NOT EXISTS \"ix_{name}_{string.Join("_", idx)}\" ON \"{name}\" ({string.Join(", ", idx.Select(i => "\"" + i + "\""))})");
     }

@@ -39,6 +39,7 @@ public class AdminTests
         var id = await site.UploadAsync(guest);
         var list = await admin.HtmlAsync(P + "photos?status=sichtbar");
         Assert.Contains(P + "photos/" + id, list);
+        Assert.Contains("<td>foto.jpg</td><td>Meyer</td>", list);
         Assert.Contains("(1)", list);
         var r = await admin.PostAsync(P + "photos?status=sichtbar", new() { ["action"] = "hide", ["id"] = id.ToString() }, "/admin/settings");
         Assert.Equal(P + "photos?status=sichtbar", r.Headers.Location!.OriginalString);
@@ -51,7 +52,10 @@ public class AdminTests
         var (site, admin, guest, _) = await HouseholdAsync();
         await using var _s = site;
         var id = await site.UploadAsync(guest);
-        Assert.Contains("f-caption", await admin.HtmlAsync(P + "photos/" + id));
+        await admin.PostAsync("/moments/foto/" + id, new() { ["action"] = "heart" });
+        var page = await admin.HtmlAsync(P + "photos/" + id);
+        Assert.Contains("f-caption", page);
+        Assert.Contains("Herzen</dt><dd>Moments</dd>", page);
         var r = await admin.PostAsync(P + "photos/" + id, new() { ["action"] = "save", ["caption"] = "Torte", ["status"] = "bogus", ["album"] = "999", ["taken"] = "2024-06-01T18:30", ["tags"] = "anna, Kuchen, x", ["featured"] = "on" });
         Assert.Contains("Gespeichert.", await admin.FollowAsync(r));
         var read = (await site.OpAsync(admin, "photo.read", $"{{\"id\":{id}}}"))["data"]!;

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace Moments.Tests;
 
@@ -66,7 +67,9 @@ public class GuestAreaTests
     {
         var (site, admin, guest, photo) = await Site.GalleryAsync();
         await using var _s = site;
-        Assert.Contains($"/moments/bild/{photo}/v", await guest.HtmlAsync("/moments/foto/" + photo));
+        var page = await guest.HtmlAsync("/moments/foto/" + photo);
+        Assert.Contains($"/moments/bild/{photo}/v", page);
+        Assert.Contains("von Meyer", await guest.HtmlAsync(Regex.Match(page, "href=\"(/moments\\?von=\\d+)\">Meyer</a>").Groups[1].Value));
         Assert.Equal(HttpStatusCode.NotFound, (await guest.GetAsync("/moments/foto/-1")).StatusCode);
         Assert.StartsWith("/moments?zurueck=", Location(await site.Visitor().GetAsync("/moments/foto/" + photo)));
     }

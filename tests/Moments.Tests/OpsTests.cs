@@ -58,6 +58,8 @@ public class OpsTests
         Assert.Equal("7", (string)(await site.OpAsync(admin, "guest.read", $"{{\"id\":{id}}}"))["data"]!["table"]!);
         await UndoAsync(site, admin, created);
         Assert.Equal("failed", (string)(await site.OpAsync(admin, "guest.read", $"{{\"id\":{id}}}"))["status"]!);
+        await site.OpAsync(admin, "guest.create", "{\"name\":\"Berger\"}");
+        Assert.StartsWith("skipped", (string)(await site.OpAsync(admin, (string)created["undo"]!["name"]!, created["undo"]!["args"]!.ToJsonString()))["status"]!);
     }
 
     [Fact]
