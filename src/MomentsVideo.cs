@@ -207,7 +207,10 @@ public static class MomentsVideo
             else if (type == "ilst")
                 foreach (var item in Boxes(b, i + head, i + size).Where(x => located.Contains(BinaryPrimitives.ReadUInt32BigEndian(b.AsSpan((int)x.At + 4)))))
                     foreach (var data in Boxes(b, item.At + item.Head, item.At + item.Size).Where(x => x.Type == "data" && x.Size > 16))
-                        if (b.AsSpan((int)data.At + 16, (int)data.Size - 16).ContainsAnyExcept((byte)0)) { Array.Clear(b, (int)data.At + 16, (int)data.Size - 16); found = true; }
+                    {
+                        var value = b.AsSpan((int)data.At + 16, (int)data.Size - 16);
+                        if (value.ContainsAnyExcept((byte)0)) { value.Clear(); found = true; }
+                    }
         }
         return found;
     }
