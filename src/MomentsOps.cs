@@ -21,7 +21,7 @@ using NorreRo.Plugin.Json;
 namespace NorreRo.Plugin.Moments;
 
 /// <summary>
-/// Was der Betreiber in Moments sonst nur im Admin oder im Gestaltungsmodus tut – als Sprache (#555).
+/// Was der Betreiber in Moments sonst nur im Admin oder im Gestaltungsmodus tut – als Sprache.
 ///
 /// Code und Passwort werden nie gezeigt, was es schon gibt, wird nicht doppelt angelegt, und jede
 /// Änderung sagt, wie sie rückgängig geht.
@@ -756,7 +756,7 @@ public static class MomentsOps
 
     // ---------- Gäste (hier Haushalte)
 
-    /// <summary>Der Haushalt ohne Code, Login-Name und Passwort – die stehen nur auf der Zugangskarte (#463).</summary>
+    /// <summary>Der Haushalt ohne Code, Login-Name und Passwort – die stehen nur auf der Zugangskarte.</summary>
     static System.Text.Json.Nodes.JsonObject GuestData(Guest g, int photos) => new()
     {
         ["id"] = g.Id, ["name"] = g.Name,

@@ -2,7 +2,7 @@ using System.Net;
 
 namespace Moments.Tests;
 
-/// <summary>J21–J32: the admin pages, each opened and one of its posted actions run.</summary>
+/// <summary>The admin pages, each opened and one of its posted actions run.</summary>
 public class AdminTests
 {
     const string P = "/admin/p/moments/";
@@ -16,7 +16,7 @@ public class AdminTests
     }
 
     [Fact]
-    public async Task J21_the_review_queue_shows_waiting_photos_and_approves_them_all()
+    public async Task The_review_queue_shows_waiting_photos_and_approves_them_all()
     {
         var (site, admin, guest, _) = await HouseholdAsync();
         await using var _s = site;
@@ -32,7 +32,7 @@ public class AdminTests
     }
 
     [Fact]
-    public async Task J22_the_photo_list_has_tabs_and_its_actions_return_to_the_tab()
+    public async Task The_photo_list_has_tabs_and_its_actions_return_to_the_tab()
     {
         var (site, admin, guest, _) = await HouseholdAsync();
         await using var _s = site;
@@ -47,7 +47,7 @@ public class AdminTests
     }
 
     [Fact]
-    public async Task J23_one_photo_is_edited_on_its_admin_page()
+    public async Task One_photo_is_edited_on_its_admin_page()
     {
         var (site, admin, guest, _) = await HouseholdAsync();
         await using var _s = site;
@@ -67,7 +67,7 @@ public class AdminTests
     }
 
     [Fact]
-    public async Task J24_a_video_gets_a_new_poster_frame()
+    public async Task A_video_gets_a_new_poster_frame()
     {
         var (site, admin, guest, _) = await HouseholdAsync();
         await using var _s = site;
@@ -82,7 +82,7 @@ public class AdminTests
     }
 
     [Fact]
-    public async Task J25_comments_are_approved_hidden_and_deleted()
+    public async Task Comments_are_approved_hidden_and_deleted()
     {
         var (site, admin, guest, _) = await HouseholdAsync();
         await using var _s = site;
@@ -98,7 +98,7 @@ public class AdminTests
     }
 
     [Fact]
-    public async Task J26_albums_are_created_ordered_and_one_takes_the_guests_photos()
+    public async Task Albums_are_created_ordered_and_one_takes_the_guests_photos()
     {
         var (site, admin, guest, _) = await HouseholdAsync();
         await using var _s = site;
@@ -114,7 +114,7 @@ public class AdminTests
     }
 
     [Fact]
-    public async Task J27_one_album_is_renamed_adopts_loose_photos_and_is_deleted()
+    public async Task One_album_is_renamed_adopts_loose_photos_and_is_deleted()
     {
         var (site, admin, guest, _) = await HouseholdAsync();
         await using var _s = site;
@@ -130,7 +130,7 @@ public class AdminTests
     }
 
     [Fact]
-    public async Task J28_households_are_listed_and_imported_in_bulk()
+    public async Task Households_are_listed_and_imported_in_bulk()
     {
         var (site, admin, _, _) = await HouseholdAsync();
         await using var _s = site;
@@ -143,7 +143,7 @@ public class AdminTests
     }
 
     [Fact]
-    public async Task J29_a_household_is_created_edited_and_given_a_new_code()
+    public async Task A_household_is_created_edited_and_given_a_new_code()
     {
         var (site, admin, guest, id) = await HouseholdAsync();
         await using var _s = site;
@@ -159,7 +159,7 @@ public class AdminTests
     }
 
     [Fact]
-    public async Task J30_a_household_is_removed_and_its_photos_stay()
+    public async Task A_household_is_removed_and_its_photos_stay()
     {
         var (site, admin, guest, id) = await HouseholdAsync();
         await using var _s = site;
@@ -171,7 +171,7 @@ public class AdminTests
     }
 
     [Fact]
-    public async Task J31_tags_are_listed_and_preset()
+    public async Task Tags_are_listed_and_preset()
     {
         var (site, admin, _, _) = await HouseholdAsync();
         await using var _s = site;
@@ -182,7 +182,7 @@ public class AdminTests
     }
 
     [Fact]
-    public async Task J32_a_tag_renamed_to_another_is_merged_into_it_and_deleted()
+    public async Task A_tag_renamed_to_another_is_merged_into_it_and_deleted()
     {
         var (site, admin, _, _) = await HouseholdAsync();
         await using var _s = site;

@@ -4,13 +4,13 @@ using System.Text.RegularExpressions;
 
 namespace Moments.Tests;
 
-/// <summary>J2–J16: the guest area, each job started as a guest or an admin starts it.</summary>
+/// <summary>The guest area, each job started as a guest or an admin starts it.</summary>
 public class GuestAreaTests
 {
     static string Location(HttpResponseMessage r) => r.Headers.Location!.OriginalString;
 
     [Fact]
-    public async Task J1_the_link_behind_the_qr_code_signs_in_through_its_own_form()
+    public async Task The_link_behind_the_qr_code_signs_in_through_its_own_form()
     {
         await using var site = await Site.StartAsync();
         await site.GuestAsync(await site.AdminAsync(), "Meyer", "MEYER123");
@@ -22,7 +22,7 @@ public class GuestAreaTests
     }
 
     [Fact]
-    public async Task J2_a_household_signs_in_with_user_name_and_password()
+    public async Task A_household_signs_in_with_user_name_and_password()
     {
         await using var site = await Site.StartAsync();
         var admin = await site.AdminAsync();
@@ -35,7 +35,7 @@ public class GuestAreaTests
     }
 
     [Fact]
-    public async Task J3_signing_out_ends_the_guests_session()
+    public async Task Signing_out_ends_the_guests_session()
     {
         var (site, _, guest, _) = await Site.GalleryAsync();
         await using var _s = site;
@@ -46,7 +46,7 @@ public class GuestAreaTests
     }
 
     [Fact]
-    public async Task J4_the_gallery_lists_photos_and_loads_the_next_part_as_json()
+    public async Task The_gallery_lists_photos_and_loads_the_next_part_as_json()
     {
         var (site, admin, guest, photo) = await Site.GalleryAsync();
         await using var _s = site;
@@ -63,7 +63,7 @@ public class GuestAreaTests
     }
 
     [Fact]
-    public async Task J5_one_photo_has_its_page_and_hidden_ones_are_not_found()
+    public async Task One_photo_has_its_page_and_hidden_ones_are_not_found()
     {
         var (site, admin, guest, photo) = await Site.GalleryAsync();
         await using var _s = site;
@@ -75,7 +75,7 @@ public class GuestAreaTests
     }
 
     [Fact]
-    public async Task J6_a_heart_is_given_and_counted()
+    public async Task A_heart_is_given_and_counted()
     {
         var (site, _, guest, photo) = await Site.GalleryAsync();
         await using var _s = site;
@@ -86,7 +86,7 @@ public class GuestAreaTests
     }
 
     [Fact]
-    public async Task J7_a_comment_is_written_and_deleted()
+    public async Task A_comment_is_written_and_deleted()
     {
         var (site, admin, guest, photo) = await Site.GalleryAsync();
         await using var _s = site;
@@ -98,7 +98,7 @@ public class GuestAreaTests
     }
 
     [Fact]
-    public async Task J8_a_person_on_the_guest_list_is_tagged_and_untagged()
+    public async Task A_person_on_the_guest_list_is_tagged_and_untagged()
     {
         var (site, admin, guest, photo) = await Site.GalleryAsync();
         await using var _s = site;
@@ -112,7 +112,7 @@ public class GuestAreaTests
     }
 
     [Fact]
-    public async Task J9_the_owner_changes_the_caption_and_deletes_the_photo()
+    public async Task The_owner_changes_the_caption_and_deletes_the_photo()
     {
         var (site, admin, guest, photo) = await Site.GalleryAsync();
         await using var _s = site;
@@ -126,7 +126,7 @@ public class GuestAreaTests
     }
 
     [Fact]
-    public async Task J10_an_admin_moderates_on_the_photo_page_and_a_guest_cannot()
+    public async Task An_admin_moderates_on_the_photo_page_and_a_guest_cannot()
     {
         var (site, admin, guest, photo) = await Site.GalleryAsync();
         await using var _s = site;
@@ -140,7 +140,7 @@ public class GuestAreaTests
     }
 
     [Fact]
-    public async Task J11_my_photos_shows_every_upload_with_its_state()
+    public async Task My_photos_shows_every_upload_with_its_state()
     {
         var (site, admin, guest, photo) = await Site.GalleryAsync();
         await using var _s = site;
@@ -153,7 +153,7 @@ public class GuestAreaTests
     }
 
     [Fact]
-    public async Task J12_jpeg_png_and_webp_photos_are_uploaded_with_their_renditions()
+    public async Task Jpeg_png_and_webp_photos_are_uploaded_with_their_renditions()
     {
         var (site, admin, guest, _) = await Site.GalleryAsync();
         await using var _s = site;
@@ -188,7 +188,7 @@ public class GuestAreaTests
     }
 
     [Fact]
-    public async Task J13_a_video_arrives_in_pieces_and_plays()
+    public async Task A_video_arrives_in_pieces_and_plays()
     {
         var (site, admin, guest, _) = await Site.GalleryAsync();
         await using var _s = site;
@@ -205,7 +205,7 @@ public class GuestAreaTests
     }
 
     [Fact]
-    public async Task J14_images_are_served_with_an_etag_and_answer_304()
+    public async Task Images_are_served_with_an_etag_and_answer_304()
     {
         var (site, _, guest, photo) = await Site.GalleryAsync();
         await using var _s = site;
@@ -220,7 +220,7 @@ public class GuestAreaTests
     }
 
     [Fact]
-    public async Task J15_a_photo_is_downloaded_as_the_setting_allows()
+    public async Task A_photo_is_downloaded_as_the_setting_allows()
     {
         var (site, admin, guest, photo) = await Site.GalleryAsync();
         await using var _s = site;
@@ -235,7 +235,7 @@ public class GuestAreaTests
     }
 
     [Fact]
-    public async Task J16_admins_print_the_access_cards_and_nobody_else_sees_them()
+    public async Task Admins_print_the_access_cards_and_nobody_else_sees_them()
     {
         var (site, admin, guest, _) = await Site.GalleryAsync();
         await using var _s = site;

@@ -3,11 +3,11 @@ using System.Text.Json.Nodes;
 
 namespace Moments.Tests;
 
-/// <summary>J19–J20 and J40–J45: the admin signals, the overview, the member hooks, the load step, the jobs and the settings.</summary>
+/// <summary>The admin signals, the overview, the member hooks, the load step, the jobs and the settings.</summary>
 public class HostTests
 {
     [Fact]
-    public async Task J19_the_badge_and_the_start_page_notes_follow_what_waits()
+    public async Task The_badge_and_the_start_page_notes_follow_what_waits()
     {
         await using var site = await Site.StartAsync();
         var admin = await site.AdminAsync();
@@ -25,7 +25,7 @@ public class HostTests
     }
 
     [Fact]
-    public async Task J20_the_overview_shows_counts_waiting_photos_and_latest_comments()
+    public async Task The_overview_shows_counts_waiting_photos_and_latest_comments()
     {
         await using var site = await Site.StartAsync();
         var admin = await site.AdminAsync();
@@ -45,7 +45,7 @@ public class HostTests
     }
 
     [Fact]
-    public async Task J40_erasing_a_member_releases_the_household_and_keeps_its_photos()
+    public async Task Erasing_a_member_releases_the_household_and_keeps_its_photos()
     {
         await using var site = await Site.StartAsync();
         var admin = await site.AdminAsync();
@@ -62,7 +62,7 @@ public class HostTests
     }
 
     [Fact]
-    public async Task J41_the_export_holds_the_members_household_and_nothing_for_others()
+    public async Task The_export_holds_the_members_household_and_nothing_for_others()
     {
         await using var site = await Site.StartAsync();
         var admin = await site.AdminAsync();
@@ -81,7 +81,7 @@ public class HostTests
     }
 
     [Fact]
-    public async Task J42_the_load_step_releases_a_link_whose_member_is_gone()
+    public async Task The_load_step_releases_a_link_whose_member_is_gone()
     {
         var site = await Site.StartAsync();
         var admin = await site.AdminAsync();
@@ -94,7 +94,7 @@ public class HostTests
     }
 
     [Fact]
-    public async Task J43_the_strip_job_removes_a_location_stored_before_and_then_rests()
+    public async Task The_strip_job_removes_a_location_stored_before_and_then_rests()
     {
         await using var site = await Site.StartAsync();
         var admin = await site.AdminAsync();
@@ -108,7 +108,7 @@ public class HostTests
     }
 
     [Fact]
-    public async Task J44_the_video_job_removes_the_pieces_of_an_abandoned_upload()
+    public async Task The_video_job_removes_the_pieces_of_an_abandoned_upload()
     {
         await using var site = await Site.StartAsync();
         var admin = await site.AdminAsync();
@@ -127,7 +127,7 @@ public class HostTests
     }
 
     [Fact]
-    public async Task J45_a_saved_setting_takes_effect_and_a_bad_length_is_refused()
+    public async Task A_saved_setting_takes_effect_and_a_bad_length_is_refused()
     {
         await using var site = await Site.StartAsync();
         var admin = await site.AdminAsync();

@@ -2,7 +2,7 @@ using System.Text.Json.Nodes;
 
 namespace Moments.Tests;
 
-/// <summary>J33–J39: the named operations, each family with its undo step run twice.</summary>
+/// <summary>The named operations, each family with its undo step run twice.</summary>
 public class OpsTests
 {
     /// <summary>Runs the undo step of an applied answer; with twice, again, when it has nothing left to do.</summary>
@@ -15,7 +15,7 @@ public class OpsTests
     }
 
     [Fact]
-    public async Task J33_the_read_operations_answer_without_codes_or_passwords()
+    public async Task The_read_operations_answer_without_codes_or_passwords()
     {
         var (site, admin, _, photo) = await Site.GalleryAsync();
         await using var _s = site;
@@ -31,7 +31,7 @@ public class OpsTests
     }
 
     [Fact]
-    public async Task J34_an_album_created_by_operation_is_undone()
+    public async Task An_album_created_by_operation_is_undone()
     {
         var (site, admin, _, photo) = await Site.GalleryAsync();
         await using var _s = site;
@@ -47,7 +47,7 @@ public class OpsTests
     }
 
     [Fact]
-    public async Task J35_a_household_made_and_changed_by_operation_is_undone()
+    public async Task A_household_made_and_changed_by_operation_is_undone()
     {
         var (site, admin, _, _) = await Site.GalleryAsync();
         await using var _s = site;
@@ -63,7 +63,7 @@ public class OpsTests
     }
 
     [Fact]
-    public async Task J36_a_photo_changed_by_operation_is_restored()
+    public async Task A_photo_changed_by_operation_is_restored()
     {
         var (site, admin, _, photo) = await Site.GalleryAsync();
         await using var _s = site;
@@ -76,7 +76,7 @@ public class OpsTests
     }
 
     [Fact]
-    public async Task J37_a_tag_set_by_operation_is_undone_and_set_again()
+    public async Task A_tag_set_by_operation_is_undone_and_set_again()
     {
         var (site, admin, _, photo) = await Site.GalleryAsync();
         await using var _s = site;
@@ -89,7 +89,7 @@ public class OpsTests
     }
 
     [Fact]
-    public async Task J38_a_comment_approved_by_operation_goes_back_to_the_queue()
+    public async Task A_comment_approved_by_operation_goes_back_to_the_queue()
     {
         var (site, admin, guest, photo) = await Site.GalleryAsync();
         await using var _s = site;
@@ -101,7 +101,7 @@ public class OpsTests
     }
 
     [Fact]
-    public async Task J39_a_renamed_tag_gets_its_old_name_back()
+    public async Task A_renamed_tag_gets_its_old_name_back()
     {
         var (site, admin, _, photo) = await Site.GalleryAsync();
         await using var _s = site;

@@ -2,11 +2,11 @@ using System.Net;
 
 namespace Moments.Tests;
 
-/// <summary>J1–J3, J17, J18: signing in and out, the entrance block and the header menu.</summary>
+/// <summary>Signing in and out, the entrance block and the header menu.</summary>
 public class SignInTests
 {
     [Fact]
-    public async Task J1_a_guest_signs_in_with_the_code_from_the_card()
+    public async Task A_guest_signs_in_with_the_code_from_the_card()
     {
         await using var site = await Site.StartAsync();
         var admin = await site.AdminAsync();
@@ -23,7 +23,7 @@ public class SignInTests
     }
 
     [Fact]
-    public async Task J17_the_entrance_block_shows_the_login_card_then_the_welcome()
+    public async Task The_entrance_block_shows_the_login_card_then_the_welcome()
     {
         await using var site = await Site.StartAsync();
         var admin = await site.AdminAsync();
@@ -37,7 +37,7 @@ public class SignInTests
     }
 
     [Fact]
-    public async Task J18_a_signed_in_guest_gets_the_header_menu()
+    public async Task A_signed_in_guest_gets_the_header_menu()
     {
         await using var site = await Site.StartAsync();
         var admin = await site.AdminAsync();
