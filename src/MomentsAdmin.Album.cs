@@ -18,8 +18,8 @@ public static partial class MomentsAdmin
 {
     public static async Task<PluginResult> AlbumAsync(IPluginContext ctx, CancellationToken ct)
     {
-        var albums = new MomentsStore(ctx.Data);
-        var album = await albums.AlbumAsync(Id(ctx), ct);
+        var store = new MomentsStore(ctx.Data);
+        var album = await store.AlbumAsync(Id(ctx), ct);
         // A missing album stops both the actions and the page.
         if (album == null) return PluginResult.NotFound();
         var back = "/admin/p/moments/albums/" + album.Id;
@@ -36,29 +36,29 @@ public static partial class MomentsAdmin
                     if (name.Length == 0) return PluginResult.Redirect(back, ctx.T("moments.err.name"), true);
                     // The album itself is skipped, so changing only the case of its own name
                     // passes, while "party" is refused if another album is named "Party".
-                    if ((await albums.AlbumsAsync(ct)).Any(a => a.Id != album.Id && string.Equals(a.Name, name,
+                    if ((await store.AlbumsAsync(ct)).Any(a => a.Id != album.Id && string.Equals(a.Name, name,
                             StringComparison.OrdinalIgnoreCase)))
                         return PluginResult.Redirect(back, ctx.T("moments.albums.exists"), true);
-                    await albums.Albums.UpdateAsync(album.Id, new() { ["name"] = name }, ct);
+                    await store.Albums.UpdateAsync(album.Id, new() { ["name"] = name }, ct);
                     return PluginResult.Redirect(back, ctx.T("moments.saved"));
                 case "adopt":
                     var who = ctx.Request.F("who");
                     // AlbumId 0 marks a photo with no album. "gaeste" keeps photos with GuestId >
                     // 0, "gastgeber" keeps GuestId 0, and any other value, including the empty
                     // string from the adopt-all button, keeps them all.
-                    var adopted = (await albums.PhotosAsync(null, ct)).Where(p => p.AlbumId == 0)
+                    var adopted = (await store.PhotosAsync(null, ct)).Where(p => p.AlbumId == 0)
                         .Where(p => who == "gaeste" ? p.GuestId > 0 : who == "gastgeber" ? p.GuestId == 0 : true).ToList();
                     // Each photo is updated on its own. If cancellation stops the loop partway,
                     // the photos already updated stay moved.
-                    foreach (var p in adopted) await albums.Photos.UpdateAsync(p.Id, new() { ["album_id"] = album.Id }, ct);
+                    foreach (var p in adopted) await store.Photos.UpdateAsync(p.Id, new() { ["album_id"] = album.Id }, ct);
                     return PluginResult.Redirect(back, M.Count(ctx, adopted.Count, "moments.album.adopted."));
                 case "delete":
-                    await albums.DeleteAlbumAsync(album.Id, ct);
+                    await store.DeleteAlbumAsync(album.Id, ct);
                     return PluginResult.Redirect("/admin/p/moments/albums", ctx.T("moments.album.deleted", album.Name));
             }
 
         // One fetch serves both this album's list and the list of photos without an album.
-        var all = await albums.PhotosAsync(null, ct);
+        var all = await store.PhotosAsync(null, ct);
         // Taken is compared as a string with ordinal order, not as a parsed date.
         var photos = all.Where(p => p.AlbumId == album.Id).OrderBy(p => p.Taken, StringComparer.Ordinal).ToList();
         var loose = all.Where(p => p.AlbumId == 0).ToList();

@@ -86,11 +86,11 @@ public static partial class MomentsAdmin
                         MomentsSettings.CodeFormat(ctx), ct);
 
                     var deactivated = !isNew && ctx.Request.F("active") is not ("true" or "on" or "1");
-                    // wasMine decides whether the guest's linked member account is dropped after
+                    // signOut decides whether the guest's linked member account is dropped after
                     // saving. It needs a MemberId above 0 plus one of four triggers: a changed
                     // code, deactivation, a new password replacing an existing hash, or a cleared
                     // login on a guest with a password while mode is "password".
-                    var wasMine = !isNew && g!.MemberId > 0 &&
+                    var signOut = !isNew && g!.MemberId > 0 &&
                                   (codeChanged || deactivated ||
                                    (typedPassword.Length > 0 && g.PasswordHash.Length > 0) ||
                                    (login.Length == 0 && g.HasPassword && mode == "password"));
@@ -104,12 +104,12 @@ public static partial class MomentsAdmin
                     await moments.Guests.UpdateAsync(id, values, ct);
                     // DropAccountAsync receives g as loaded before the save, so it sees the old
                     // state.
-                    if (wasMine) await moments.DropAccountAsync(ctx.Members, g, ct);
+                    if (signOut) await moments.DropAccountAsync(ctx.Members, g, ct);
 
                     // The message key picks created, saved-and-signed-out, or plain saved, in that
                     // order of priority.
                     return PluginResult.Redirect("/admin/p/moments/guests/" + id,
-                        ctx.T(isNew ? "moments.guest.created" : wasMine ? "moments.guest.savedSignedOut" : "moments.saved"),
+                        ctx.T(isNew ? "moments.guest.created" : signOut ? "moments.guest.savedSignedOut" : "moments.saved"),
                         false);
                 }
 
@@ -154,7 +154,7 @@ public static partial class MomentsAdmin
             .Select(x => x.Table).Where(t => t.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(t => t).ToList();
         // For a new guest the code is null and the link ends at "/moments/z/"; it is only shown
         // after the new-guest page has returned.
-        var origin = ctx.Site.Origin.TrimEnd('/') + "/moments/z/" + g?.Code;
+        var link = ctx.Site.Origin.TrimEnd('/') + "/moments/z/" + g?.Code;
 
         // Only the length from the code format is used here, as the number in the code placeholder
         // for new guests.
@@ -215,7 +215,7 @@ public static partial class MomentsAdmin
         if (mode != "password")
         {
             access.Add((ctx.T("moments.cards.code"), g.CodeShown));
-            access.Add((ctx.T("moments.guest.link"), origin));
+            access.Add((ctx.T("moments.guest.link"), link));
         }
         if (mode != "code" || g.Login.Length > 0)
         {

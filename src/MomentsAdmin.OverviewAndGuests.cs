@@ -89,8 +89,8 @@ public static partial class MomentsAdmin
          {
             // A line without pipes gives one cell, which becomes the name and also the people
             // value.
-            var cell = line.Split('|').Select(x => x.Trim()).ToArray();
-            var name = M.Name(cell[0], 120);
+            var cells = line.Split('|').Select(x => x.Trim()).ToArray();
+            var name = M.Name(cells[0], 120);
 
             // Empty or duplicate names are dropped silently, not listed as skipped; this includes
             // repeats inside the same paste, because each saved name is added to the set further
@@ -99,8 +99,8 @@ public static partial class MomentsAdmin
                continue;
 
             // A taken or invalid login rejects the line like a taken name does, checked before the guest is saved.
-            var login = cell.Length > 3 ? Passwords.CleanLogin(cell[3]) : "";
-            var password = cell.Length > 4 ? cell[4] : "";
+            var login = cells.Length > 3 ? Passwords.CleanLogin(cells[3]) : "";
+            var password = cells.Length > 4 ? cells[4] : "";
 
             // CleanLogin gives null for a login it rejects, while an empty string means the line
             // asks for no login.
@@ -125,10 +125,10 @@ public static partial class MomentsAdmin
             }
 
             // "Name | people | table | login | password"
-            var people = cell.Length > 1 && cell[1].Length > 0 ? cell[1] : name;
+            var people = cells.Length > 1 && cells[1].Length > 0 ? cells[1] : name;
             // When the people cell is missing or empty, the household name stands in, so "Meyer"
             // alone stores "Meyer" as its people.
-            var id = await store.SaveGuestAsync(0, name, M.Clip(string.Join(", ", MomentsStore.SplitPeople(people)), 400), cell.Length > 2 ? M.Line(cell[2], 60) : "", "", true, format, ct);
+            var id = await store.SaveGuestAsync(0, name, M.Clip(string.Join(", ", MomentsStore.SplitPeople(people)), 400), cells.Length > 2 ? M.Line(cells[2], 60) : "", "", true, format, ct);
 
             if (login.Length > 0)
             {

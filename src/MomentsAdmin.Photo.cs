@@ -71,21 +71,21 @@ public static partial class MomentsAdmin
 
         // Comment actions (hide/show/delete) come from the photo page, where
         // the comments are actually visible.
-        var cmtAction = ctx.Request.IsPost
+        var moderated = ctx.Request.IsPost
                         && ctx.Request.Action is "hidecomment" or "showcomment" or "deletecomment"
                         && long.TryParse(ctx.Request.F("comment"), out var cmtId)
                     ? await store.CommentAsync(cmtId, ct) : null;
         // The lookup runs only for a post with one of the three actions and a comment id that
         // parses as a long. Checking PhotoId keeps this page from moderating a comment that
         // belongs to another item; a mismatch or unknown id falls through to rendering.
-        if (cmtAction != null && cmtAction.PhotoId == photo.Id)
+        if (moderated != null && moderated.PhotoId == photo.Id)
         {
             // Deleting removes the comment row, while hide and show only set its status, to hidden
             // for hidecomment and visible for showcomment.
             if (ctx.Request.Action == "deletecomment")
-                await store.Comments.DeleteAsync(cmtAction.Id, ct);
+                await store.Comments.DeleteAsync(moderated.Id, ct);
             else
-                await store.Comments.UpdateAsync(cmtAction.Id, new Dictionary<string, object?>
+                await store.Comments.UpdateAsync(moderated.Id, new Dictionary<string, object?>
                     { ["status"] = ctx.Request.Action == "hidecomment" ? "hidden" : "visible" }, ct);
             return PluginResult.Redirect(back, ctx.T("moments.saved"));
         }

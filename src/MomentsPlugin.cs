@@ -423,11 +423,11 @@ public sealed class MomentsPlugin : IPlugin
             if (count > 0)
             {
                 // Approved pictures, newest approval first.
-                var setAt = (await MomentsPublic.SnapshotAsync(store, ct)).Approved;
+                var approved = (await MomentsPublic.SnapshotAsync(store, ct)).Approved;
                 // A picture never approved sorts by its creation time instead. Equal times fall
                 // back to the higher id first. Example: two pictures approved at the same moment
                 // with ids 8 and 5 show as 8 then 5, and Take cuts the list at count.
-                var show = setAt.OrderByDescending(p => p.ApprovedAt ?? p.Created).ThenByDescending(p => p.Id).Take(count).ToList();
+                var show = approved.OrderByDescending(p => p.ApprovedAt ?? p.Created).ThenByDescending(p => p.Id).Take(count).ToList();
                 // The preview grid is emitted only when at least one approved picture exists, so
                 // an empty event shows no empty box. Each tile is rendered by MomentsPublic.Tile
                 // with the "?sort=neu" query. The grid is six columns wide, three below 760px.

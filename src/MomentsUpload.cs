@@ -454,8 +454,8 @@ public static class MomentsUpload
                 // The row is looked up again before overwriting, so a photo deleted during the run
                 // is not written back. The file keeps its name, so the row needs no update.
                 if (clean is null || await store.Photos.GetAsync(row.Id, default) is null) continue;
-                using var out2 = new MemoryStream(clean);
-                await ctx.Files.SaveAsync(file, out2, default);
+                using var body = new MemoryStream(clean);
+                await ctx.Files.SaveAsync(file, body, default);
                 cleaned++;
             }
             catch (Exception e) { ctx.Log($"Standort aus Foto {row.Id} nicht entfernt: {e.Message}"); }
