@@ -184,7 +184,7 @@ public static partial class MomentsAdmin
                 Ui.Input("code", ctx.T("moments.guest.code"), g?.CodeShown ?? "") with
                 {
                     Placeholder = isNew ? ctx.T("moments.guest.codePlaceholder", M.N(codeLen)) : "",
-                    Help = ctx.T("moments.guest.codeHelp", M.N(6)) + (isNew ? "" : " " + ctx.T("moments.guest.codeHelpChange"))
+                    Help = ctx.T("moments.guest.codeHelp", M.N(Codes.MinLength)) + (isNew ? "" : " " + ctx.T("moments.guest.codeHelpChange"))
                 },
                 Ui.Grid(220,
                     Ui.Input("login", ctx.T("moments.login.user"), g?.Login ?? "") with

@@ -305,12 +305,12 @@ public static partial class MomentsAdmin
             }, all.Where(tab.Item3).Select(x => Ui.RowFor(x.Text + " " + MomentsPublic.AuthorName(ctx, x.GuestId, guests),
                 Ui.Img(Thumb(x.PhotoId), "", 48), MomentsPublic.AuthorName(ctx, x.GuestId, guests),
                 Ui.Link(Short(x.Text, 90), "/admin/p/moments/photos/" + x.PhotoId, false), M.Stamp(x.Created),
-                x.Status == "pending" ? Ui.Badge(ctx.T("moments.status.waitingShort"), NorreRo.Plugin.Abstractions.UiTone.Pending)
-                    : x.Status == "hidden" ? Ui.Badge(ctx.T("moments.status.hidden"), NorreRo.Plugin.Abstractions.UiTone.Danger)
-                    : Ui.Badge(ctx.T("moments.status.visible"), NorreRo.Plugin.Abstractions.UiTone.Success),
-                Ui.Inline(x.Visible ? Act(ctx.T("moments.hide"), Do("hide", x.Id), NorreRo.Plugin.Abstractions.UiButtonKind.Subtle, icon: "ti-eye-off")
+                x.Status == "pending" ? Ui.Badge(ctx.T("moments.status.waitingShort"), UiTone.Pending)
+                    : x.Status == "hidden" ? Ui.Badge(ctx.T("moments.status.hidden"), UiTone.Danger)
+                    : Ui.Badge(ctx.T("moments.status.visible"), UiTone.Success),
+                Ui.Inline(x.Visible ? Act(ctx.T("moments.hide"), Do("hide", x.Id), UiButtonKind.Subtle, icon: "ti-eye-off")
                     : Act(ctx.T(x.Status == "pending" ? "moments.approve" : "moments.show"), Do("show", x.Id), icon: "ti-check"),
-                    Act(ctx.T("moments.delete"), Do("delete", x.Id), NorreRo.Plugin.Abstractions.UiButtonKind.Danger, ctx.T("moments.comments.deleteConfirm"), "ti-trash")))),
+                    Act(ctx.T("moments.delete"), Do("delete", x.Id), UiButtonKind.Danger, ctx.T("moments.comments.deleteConfirm"), "ti-trash")))),
                 ctx.T("moments.comments.search"), 50, ctx.T("moments.comments.empty"))), ctx.T("moments.comments"));
     }
 }

@@ -117,7 +117,7 @@ public static partial class MomentsAdmin
             }, ct);
             // Status separately via SetStatusAsync, only when it changed.
             if (status != photo.Status)
-                await store.SetStatusAsync(photo with { }, status, ct);
+                await store.SetStatusAsync(photo, status, ct);
             // Tags — comma list from the tag field.
             await SaveMarksAsync(store, photo.Id, ctx.Request.F("tags"), guests, ct);
             // Reached after status and tags are written, so the reloaded page shows all changes.
@@ -207,7 +207,7 @@ public static partial class MomentsAdmin
                                     Ui.Column("", false, true),
                                 },
                                 comments.Select(c => Ui.RowFor(c.Text,
-                                    guestById.TryGetValue(c.GuestId, out var g) ? MomentsPublic.AuthorName(ctx, g.Id, guestById) : MomentsPublic.AuthorName(ctx, c.GuestId, guestById),
+                                    MomentsPublic.AuthorName(ctx, c.GuestId, guestById),
                                     $"{(c.Status == "hidden" ? "🔒 " : "")}{c.Text}",
                                     Ui.Inline(c.Visible ? Act(ctx.T("moments.hide"), new() { ["action"] = "hidecomment", ["comment"] = M.N(c.Id) }, UiButtonKind.Subtle, icon: "ti-eye-off")
                                         : Act(ctx.T(c.Status == "pending" ? "moments.approve" : "moments.show"), new() { ["action"] = "showcomment", ["comment"] = M.N(c.Id) }, icon: "ti-check"),

@@ -5,7 +5,6 @@
  * posted actions to PhotoActionAsync; the tag page handles save, merge and delete itself.
  */
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;

@@ -632,7 +632,7 @@ public static class MomentsPublic
             var from = r.Q("von");
             var from2 = from == "gastgeber" || long.TryParse(from, NumberStyles.None, CultureInfo.InvariantCulture, out _) ? from : "";
             var sort = r.Q("sort");
-            return new Filter(tag, from2, sort is "neu" or "beliebt" ? r.Q("sort") : "zeit", r.Q("herzen") == "1", int.TryParse(r.Q("seite"), NumberStyles.None, CultureInfo.InvariantCulture, out var p) && p > 1 ? Math.Min(p, 10000) : 1,
+            return new Filter(tag, from2, sort is "neu" or "beliebt" ? sort : "zeit", r.Q("herzen") == "1", int.TryParse(r.Q("seite"), NumberStyles.None, CultureInfo.InvariantCulture, out var p) && p > 1 ? Math.Min(p, 10000) : 1,
                 long.TryParse(r.Q("album"), NumberStyles.None, CultureInfo.InvariantCulture, out var alb) ? alb : 0, r.Q("alle") == "1");
         }
 
