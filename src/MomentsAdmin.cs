@@ -5,7 +5,7 @@
  * POST's action field, changes one or many photos through the store and answers with a redirect
  * back plus a notice, or null when the request is not one of its actions. The review queue groups
  * waiting photos by guest (ByGuest) and renders each group as a card (ReviewGroup) of anchor tiles
- * (ReviewTile). The LightboxAssets script turns those tiles into a full-screen viewer that submits
+ * (ReviewTile). The ReviewLightbox script turns those tiles into a full-screen viewer that submits
  * the same approve and delete forms in the background, and PosterScript captures a video frame in
  * the browser and posts it back as a poster.
  */
@@ -28,7 +28,7 @@ namespace NorreRo.Plugin.Moments;
 /// </summary>
 public static partial class MomentsAdmin
 {
-    /// <summary>The admin base; the link on the start page and AdminApi's base stand in for it.</summary>
+    /// <summary>The admin base; the link on the start page and MomentsOps.AdminRoot stand in for it.</summary>
     public const string Root = "/admin/p/moments/";
 
     /// <summary>The plugin's public base path.</summary>

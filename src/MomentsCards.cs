@@ -13,7 +13,7 @@ using NorreRo.Plugin.Abstractions;
 
 namespace NorreRo.Plugin.Moments;
 
-/// <summary>One page of cut-out cards for the guests (/moments/cards), made to be printed on thin card stock and cut out, each with the QR code that points at the right place.
+/// <summary>One page of cut-out cards for the guests (/moments/karten), made to be printed on thin card stock and cut out, each with the QR code that points at the right place.
 /// Each card can also be drawn onto a canvas in the browser and saved as a picture or PDF, or shared, so sending a family is a single tap instead of
 /// saving a file and finding it again. Tokens only go to administrators.</summary>
 public static class MomentsCards
